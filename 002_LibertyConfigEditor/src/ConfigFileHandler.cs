@@ -67,9 +67,7 @@ namespace LibertyConfigEditor
                         ConfigGroup group = new ConfigGroup(line);
 
                         line = sr.ReadLine();
-                        // The inner loop also stops at end of stream, so the last line of the file
-                        // is read but never parsed as an entry.
-                        while (!sr.EndOfStream && !line.StartsWith("["))
+                        while (line != null && !line.StartsWith("["))
                         {
                             ConfigEntry ce;
 
