@@ -1,0 +1,148 @@
+// Stand-in for Appccelerate.StateMachine's ActiveStateMachine: a state machine that runs events on its own worker thread.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Appccelerate.StateMachine.Machine;
+using Appccelerate.StateMachine.Machine.Events;
+
+namespace Appccelerate.StateMachine
+{
+    /// <summary>
+    /// Fire only queues the event and returns. Start begins a background thread (named after the
+    /// machine) that runs the queued events one at a time in the order they were fired; events
+    /// fired by an action are run after it. Events fired before Start, or after Stop, wait in the
+    /// queue until Start.
+    /// </summary>
+    public class ActiveStateMachine<TState, TEvent>
+    {
+        private readonly string name;
+        private readonly object sync = new object();
+        private readonly object runLock = new object();
+        private readonly Queue<TEvent> queue = new Queue<TEvent>();
+        private readonly StateMachineCore<TState, TEvent> core;
+        private Thread worker;
+
+        public ActiveStateMachine(string name)
+        {
+            this.name = name;
+            core = new StateMachineCore<TState, TEvent>(OnTransitionDeclined, OnTransitionExceptionThrown);
+        }
+
+        /// <summary>
+        /// Raised on the worker thread for an event that has no transition from the current state.
+        /// </summary>
+        public event EventHandler<TransitionEventArgs<TState, TEvent>> TransitionDeclined;
+
+        /// <summary>
+        /// Raised on the worker thread when an action throws. With no handler the exception is
+        /// left unhandled on the worker thread.
+        /// </summary>
+        public event EventHandler<TransitionExceptionEventArgs<TState, TEvent>> TransitionExceptionThrown;
+
+        public EventSyntax<TState, TEvent> In(TState state)
+        {
+            return core.In(state);
+        }
+
+        public void Initialize(TState initialState)
+        {
+            lock (sync)
+            {
+                if (worker != null)
+                {
+                    throw new InvalidOperationException("State machine " + name + " is running and cannot be initialized.");
+                }
+                core.Initialize(initialState);
+            }
+        }
+
+        public void Start()
+        {
+            lock (sync)
+            {
+                if (!core.IsInitialized)
+                {
+                    throw new InvalidOperationException("State machine " + name + " must be initialized before it is started.");
+                }
+                if (worker != null)
+                {
+                    return;
+                }
+                worker = new Thread(RunQueue) { Name = name, IsBackground = true };
+                worker.Start();
+            }
+        }
+
+        /// <summary>
+        /// Does not wait: the event being run finishes on the worker thread, which then ends.
+        /// Later events stay queued until Start.
+        /// </summary>
+        public void Stop()
+        {
+            lock (sync)
+            {
+                worker = null;
+                Monitor.PulseAll(sync);
+            }
+        }
+
+        public void Fire(TEvent evnt)
+        {
+            lock (sync)
+            {
+                queue.Enqueue(evnt);
+                Monitor.PulseAll(sync);
+            }
+        }
+
+        /// <summary>
+        /// The worker loop. A worker ends once it is no longer the machine's worker (Stop). runLock
+        /// is held from taking an event until it is done, so after a quick Stop and Start the new
+        /// worker waits for the old one's event and the order is kept.
+        /// </summary>
+        private void RunQueue()
+        {
+            Thread self = Thread.CurrentThread;
+            while (true)
+            {
+                lock (runLock)
+                {
+                    TEvent next;
+                    lock (sync)
+                    {
+                        while (worker == self && queue.Count == 0)
+                        {
+                            Monitor.Wait(sync);
+                        }
+                        if (worker != self)
+                        {
+                            return;
+                        }
+                        next = queue.Dequeue();
+                    }
+                    core.Fire(next);
+                }
+            }
+        }
+
+        private void OnTransitionDeclined(TransitionEventArgs<TState, TEvent> e)
+        {
+            EventHandler<TransitionEventArgs<TState, TEvent>> handler = TransitionDeclined;
+            if (handler != null)
+            {
+                handler(this, e);
+            }
+        }
+
+        private bool OnTransitionExceptionThrown(TransitionExceptionEventArgs<TState, TEvent> e)
+        {
+            EventHandler<TransitionExceptionEventArgs<TState, TEvent>> handler = TransitionExceptionThrown;
+            if (handler == null)
+            {
+                return false;
+            }
+            handler(this, e);
+            return true;
+        }
+    }
+}
