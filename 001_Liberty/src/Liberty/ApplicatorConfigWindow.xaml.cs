@@ -169,7 +169,7 @@ namespace Liberty
                 // selection.
                 ApplicatorOptions.Instance.getPrintModeFromProxy();
 
-                if (ApplicatorOptions.Instance.printMode == applicatorPrintMode.printOnSignalStoredJob)
+                if (ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.STOREDJOB)
                 {
                     // A stored job path must contain ':', as a full path from the browse dialog
                     // does. Otherwise the user is told and no job is queued, but the options are

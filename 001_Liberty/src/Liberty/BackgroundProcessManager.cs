@@ -834,6 +834,7 @@ namespace Liberty
             InkThread = new Thread(()=>inkLevelDisplay()); 
             InkThread.IsBackground = true;
             InkThread.Name = "InkLevelDisplayThread";
+            InkThread.Start();
             log.Info("Ink Level Display Thread started...");
         }
 

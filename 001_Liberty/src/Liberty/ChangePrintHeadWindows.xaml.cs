@@ -6,11 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Liberty.Common;
-using Liberty.Dao;
 using Liberty.CyvoFen;
 using Liberty.Properties;
-using Liberty.Utils.Common;
 using log4net;
 
 namespace Liberty

@@ -79,6 +79,14 @@ namespace Liberty{
         }
 
         /// <summary>
+        /// The Click of the inner tile, which bubbles up through this control.
+        /// </summary>
+        public event RoutedEventHandler Click {
+            add { AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, value); }
+            remove { RemoveHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, value); }
+        }
+
+        /// <summary>
         /// Disabling works through IsHitTestVisible rather than IsEnabled, so the tile ignores the
         /// mouse while IsEnabled stays untouched.
         /// </summary>

@@ -785,6 +785,15 @@ namespace Liberty
 			}
 
 		}
+        /// <summary>
+        /// Values of CIS_DetectionMode for the offset compensation: edges of the label or of the gap.
+        /// </summary>
+        public static class DetectionModeValues
+        {
+            public const int LABEL = 1;
+            public const int GAP = 2;
+        }
+
         public static int CIS_DetectionMode
         {
             get

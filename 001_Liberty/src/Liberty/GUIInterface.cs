@@ -1,7 +1,5 @@
 using log4net;
 using MahApps.Metro;
-using Microsoft.Runtime.CompilerServices;
-using Microsoft.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

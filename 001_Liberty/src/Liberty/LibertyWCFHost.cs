@@ -185,7 +185,7 @@ namespace Liberty
 
                     IntPtr pExistingTokenHandle = new IntPtr(0);
 
-                    WindowsImpersonationContext impersonateContext = JobFolder.doImpersonationStart(folder, out pExistingTokenHandle);
+                    WindowsImpersonationContext impersonateContext = JobFolder.doImpersonationStart(folder, ref pExistingTokenHandle);
 
                     File.Copy(folder.URL + "\\" + fileName, workingFileName, true);
 

@@ -19,7 +19,6 @@ using System.Security.Cryptography;
 using Liberty.CyvoFen;
 using MahApps.Metro.Controls.Dialogs;
 using Liberty;
-using Liberty.physicalprinter.Helpers;
 using Microsoft.Win32;
 
 namespace Liberty
@@ -107,6 +106,8 @@ namespace Liberty
 
             // Assigned last; print, pause and the paper sensor calls need it.
             printProcessor = processor;
+
+            StartReportSenderThread();
         }
 
         /// <summary>
@@ -4251,8 +4252,8 @@ namespace Liberty
                             // so the message box below is shown. When total already equals
                             // fileSize the error is dropped silently.
                             log.Error("Print queue file send error, retrying" + ex.ToString());
-                            NSController.sendCommand("mech_cancel");
-                            NSController.sendCommand("mech_clear_error");
+                            NSControllerOneThread.Instance.sendCommand("mech_cancel");
+                            NSControllerOneThread.Instance.sendCommand("mech_clear_error");
                             if (CurrentJob.retry < 10)
                             {
                                 CurrentJob.retry++;

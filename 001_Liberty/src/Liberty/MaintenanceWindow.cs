@@ -17,7 +17,6 @@ using System.Net.Sockets;
 using System.Xml.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using WindowsInput;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using System.Windows.Threading;
@@ -514,7 +513,7 @@ namespace Liberty
             {
                 // Rollers are cleaned only with paper loaded. The wait is 60 s, against 360 s for
                 // the printhead routines.
-                if (MainController.PaperManager.getCurrentPaperStatus() != PaperInfo.PaperStatus.NoPaper)
+                if (MainController.PaperManager.getCurrentPaperStatus() != MainController.PaperManager.PaperStatus.Not_present)
                 {
                     maintenanceStartingNew(60);
                     ApplicationLogger.Info("------Maintenance: Cleaning Rollers------");

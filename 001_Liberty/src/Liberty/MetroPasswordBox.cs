@@ -13,7 +13,7 @@ namespace Liberty
         /// The title and prompt come from localized strings rather than from caption and message.
         /// The callback attaches the on-screen keyboard to the password field.
         /// </summary>
-        public static async Task<bool> Show(MetroWindow owner, String caption, String message, String[] passwords)
+        public static async Task<bool> Show(MetroWindow owner, String caption, String message, params String[] passwords)
         {
             PasswordDialogSettings mySettings = new PasswordDialogSettings();
             mySettings.AffirmativeButtonText = Properties.LocalStrings.Yes;

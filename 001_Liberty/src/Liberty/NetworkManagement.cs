@@ -3,13 +3,8 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Management;
 using System.Security.Permissions;
-using Liberty.Common;
-using Liberty.Communicator;
-using Liberty.Dao;
-using Liberty.entities;
 using System.Windows;
 using System.Windows.Controls;
-using Liberty.Utils.Common;
 
 
 

@@ -1,4 +1,3 @@
-using Liberty.Common;
 
 
 namespace Liberty

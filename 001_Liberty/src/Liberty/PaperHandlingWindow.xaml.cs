@@ -15,9 +15,8 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Threading;
 using log4net;
-using MainController;
+using static Liberty.MainController;
 using Liberty.Properties;
-using Logger;
 
 
 namespace Liberty
@@ -36,7 +35,7 @@ namespace Liberty
         private static PaperHandlingWindow _instance = null;
 
         bool isPaperSensorOn;
-        MainController.MainController controller;
+        MainController controller;
 
         // Stored values so that we don't always tell the engine to change these settings
         private string origTofMode;
@@ -213,7 +212,7 @@ namespace Liberty
 
         
 
-        public void setController(MainController.MainController controller)
+        public void setController(MainController controller)
         {
             this.controller = controller;
             // The cached sensor state is flipped by ToggleSensorButton, which sets the flag before

@@ -1,4 +1,3 @@
-using CIS_Wrapper;
 using log4net;
 using System;
 using System.Collections.Generic;

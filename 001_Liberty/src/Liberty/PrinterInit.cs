@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Caltetix.Nes.Printease;
-using Caltetix.Nes.Printease.Data;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,7 +13,6 @@ using MahApps.Metro;
 using Liberty.CyvoFen;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
-using Microsoft.Threading;
 
 namespace Liberty
 {

@@ -114,7 +114,8 @@ namespace Liberty
         /// <returns></returns>
         private string GetConfig(string name, string defaultValue = ConfigDefaultValueString)
         {
-            return ConfigFileHandler.ReadParameter(name, ConfigFileHandler.Importance.OPTIONAL, defaultValue);
+            // LoadParameters empties the loaded keys once it is done, so these are read from the file.
+            return ConfigFileHandler.ReadParameter(name.ToLower()) ?? defaultValue;
         }
 
         public static void SetConfigDB(string name, string value)

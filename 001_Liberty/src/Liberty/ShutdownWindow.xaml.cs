@@ -1,10 +1,9 @@
 using System;
 using System.Windows;
-using ConnectorInterfaces;
 using Liberty.CyvoFen;
+using static Liberty.MainController;
 using System.Diagnostics;
 using log4net;
-using Ink101;
 
 namespace Liberty
 {

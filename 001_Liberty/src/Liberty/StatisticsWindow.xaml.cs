@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using log4net;
-using Microsoft.Runtime.CompilerServices;
 using MahApps.Metro.Controls;
 using Microsoft.Win32;
 

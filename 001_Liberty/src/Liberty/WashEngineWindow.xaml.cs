@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Threading;
 using Liberty.CyvoFen;
-using WindowsInput;
 using Liberty.Properties;
 using log4net;
 
@@ -173,6 +172,8 @@ namespace Liberty
                     washlabelStep4.Opacity = 0.6;
                 }));
             NSControllerOneThread.Instance.getMaintenanceControl().relesePHwoDeprime();
+            // Opening the clamshell ejects the service station; closing it again continues.
+            EventMonitor.Instance.engineStateChangedEvent += new EventMonitor.engineStateChanged(clamshellOpen);
             showContinue();
             NSControllerOneThread.Instance.getMaintenanceControl().ejectServiceStation();
             washmessageBox.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(

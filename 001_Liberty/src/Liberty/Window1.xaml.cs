@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using System.Management;
 using System.Diagnostics;
 using System.Drawing;
-using Logger;
 using System.Threading;
 using System.Drawing.Printing;
 using log4net;
@@ -29,14 +28,10 @@ using System.IO;
 using Microsoft.Win32;
 
 using Liberty.Properties;
-using ApiServiceHandling;
 
 using System.Windows.Automation;
 
 using System.Windows.Automation.Peers;
-using Microsoft.Threading.Tasks;
-using LogDatas;
-using SMTDataServices;
 
 namespace Liberty
 {
@@ -604,6 +599,7 @@ namespace Liberty
         {
             try
             {
+                PaperHandlingWindow.Instance.setController(controller);
                 PaperHandlingWindow.Instance.Show();
                 PaperHandlingWindow.Instance.Focus();
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO.Ports;
 using System.Net;
-using UID30LIB;
 
 namespace Liberty
 {
@@ -132,6 +131,7 @@ namespace Liberty
             STOREandPRINTcont,
             STOREandPRINThybrid,
             STOREandPRINTqueued,
+            STOREandPRINTfifo,
         }
 
         /*
@@ -270,7 +270,7 @@ namespace Liberty
                         baudRate = 9600;
                     }
 
-                    switch (SQLiteLogHandler.GetParameter("parityBits"))
+                    switch (SQLiteLogHandler.GetParameter("parityBits").ToLower())
                     {
                         case "none":
                             parityBits = Parity.None;
@@ -299,18 +299,22 @@ namespace Liberty
                     {
                         case "0":
                         case "none":
+                        case "None":
                             stopBits = StopBits.None;
                             break;
 
                         case "1":
+                        case "One":
                             stopBits = StopBits.One;
                             break;
 
                         case "2":
+                        case "Two":
                             stopBits = StopBits.Two;
                             break;
 
                         case "1.5":
+                        case "OnePointFive":
                             stopBits = StopBits.OnePointFive;
                             break;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.IO;
 using Liberty.CyvoFen;
-using Liberty.Common;
 using Liberty;
 using log4net;
 using log4net.Repository.Hierarchy;

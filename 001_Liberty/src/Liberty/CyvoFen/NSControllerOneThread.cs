@@ -12,8 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Concurrent;
 using Communicator;
-using Transport;
-using Logging;
+using static Liberty.MainController;
 
 namespace Liberty.CyvoFen
 {
