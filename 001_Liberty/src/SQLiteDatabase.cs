@@ -138,7 +138,7 @@ using Liberty;
                         dbConnection.Open();
                         if (debugger)
                         {
-                            dbConnection.ChangePassword(null);
+                            dbConnection.ChangePassword((string)null);
                         }
                     }
                     else

@@ -1,0 +1,13 @@
+namespace Liberty
+{
+    /// <summary>
+    /// Kinds of ParserEvent.
+    /// </summary>
+    public enum ParserEventType
+    {
+        Paused,
+        Resumed,
+        Cancelled,
+        Endjob
+    }
+}
