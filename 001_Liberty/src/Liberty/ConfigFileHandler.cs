@@ -408,8 +408,10 @@ namespace Liberty
 				while(true){
 
 					string line = ConfigFile.ReadLine();
-					if(line == null)
+					if(line == null){
+						ConfigFile.Close();
 						return null;
+					}
 
 					if(!line.StartsWith("#")){
 						str.Trim();

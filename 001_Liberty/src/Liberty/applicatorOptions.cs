@@ -219,6 +219,8 @@ namespace Liberty
                     return PrintMode.STOREandPRINTqueued;
                 case "STOREANDPRINTHYBRID":
                     return PrintMode.STOREandPRINThybrid;
+                case "STOREANDPRINTFIFO":
+                    return PrintMode.STOREandPRINTfifo;
             }
             log.Debug("Applicator Printmode defaulted to Print on Recieve");
             return PrintMode.PRINTonRECIEVE;
