@@ -1519,7 +1519,7 @@ namespace Liberty.CyvoFen
             {
                 return "";
             }
-            return this.communicationController.SendCommand(new NS_Query(command, priority, 15000));
+            return this.communicationController.SendCommand(new NS_Query(command, priority, commandTimeout));
         }
 
         /// <summary>
