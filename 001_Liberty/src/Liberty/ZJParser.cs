@@ -541,8 +541,8 @@ namespace Liberty
                                 log.Debug("Error parsing file (pjlString present): " + f.Name + " size: " + pos + '/' + fs.Length);
                                 pages.Insert(0, PageDescriptor.INVALID_STREAM);
                             }
-                            // if there is this string in the file then there is an end of doc of the file after this pjl string
-                            ZJParser.endDocPos = pos - itemsize;
+                            // the document ends past its end-doc item, or where the pjl string begins
+                            ZJParser.endDocPos = item == 0x01 ? pos : pos - itemsize;
                         }
                         else if (item == 0x01)
                         {
