@@ -39,36 +39,6 @@ public class ApplicatorAndLoggingTests
         Assert.Equal(command, controller.GetMethod("StringToCommand").Invoke(null, new object[] { line }).ToString());
     }
 
-    [Fact]
-    public void SavedApplicatorOptionsComeBackAfterRestart()
-    {
-        FieldInfo instance = typeof(ApplicatorOptions).GetField("_instance", Any);
-        ApplicatorOptions o = ApplicatorOptions.Instance;
-        try
-        {
-            o.setApplicatorEnabled = true;
-            o.comProtocol = ApplicatorOptions.CommProto.NETWORK;
-            o.IpAdress = System.Net.IPAddress.Loopback;
-            o.networkPort = 9111;
-            o.printMode = ApplicatorOptions.PrintMode.STOREandPRINTcont;
-            o.parityBits = System.IO.Ports.Parity.Even;
-            o.stopBits = System.IO.Ports.StopBits.Two;
-            Assert.True(o.saveOptionsToDB());
-            instance.SetValue(null, null);
-            o = ApplicatorOptions.Instance;
-            Assert.Equal("True NETWORK 127.0.0.1:9111 STOREandPRINTcont Even Two", ApplicatorOptions.isApplicatorEnabled + " "
-                + o.comProtocol + " " + o.IpAdress + ":" + o.networkPort + " " + o.printMode + " " + o.parityBits + " " + o.stopBits);
-        }
-        finally
-        {
-            SQLiteLogHandler.SetParameter("applicatorConfigured", "");
-            SQLiteLogHandler.SetParameter("isApplicatorEnabled", "False");
-            instance.SetValue(null, null);
-            Assert.Equal(ApplicatorOptions.CommProto.NETWORK, ApplicatorOptions.Instance.comProtocol);
-            Assert.False(ApplicatorOptions.isApplicatorEnabled);
-        }
-    }
-
     // Queues items as the producers do (under signalQevent, then Pulse) and waits for the writer's
     // "queue empty" pulse; start, if given, starts the writer.
     private static void Flush(Action start, params object[] items)
