@@ -1941,7 +1941,7 @@ namespace Liberty
             {
                 string serial = CyvoFen.NSControllerOneThread.Instance.GetPrintEngineController().GetPrintheadSerialNumber().Trim();
 
-                return db.IncrementUpdate("Head", new Dictionary<string, string> { { "@value", "TotalInkUsage" }, { "@Serial", serial } }, "where Serial=@Serial");
+                return db.IncrementUpdate("Head", new Dictionary<string, string> { { "TotalInkUsage", inkConsumption.ToString() } }, "Serial='" + EscapeSqlLiteral(serial) + "'");
             }
             catch (Exception ex)
             {
