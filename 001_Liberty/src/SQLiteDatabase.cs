@@ -251,7 +251,7 @@ using Liberty;
             return rowsUpdated;
         }
 
-        private int ExecuteNonQuery(string sql, Dictionary<string, object> parameters)
+        public int ExecuteNonQuery(string sql, Dictionary<string, object> parameters)
         {
             SQLiteCommand cmd = new SQLiteCommand(dbConnection);
             cmd.CommandText = sql;

@@ -1941,7 +1941,8 @@ namespace Liberty
             {
                 string serial = CyvoFen.NSControllerOneThread.Instance.GetPrintEngineController().GetPrintheadSerialNumber().Trim();
 
-                return db.IncrementUpdate("Head", new Dictionary<string, string> { { "TotalInkUsage", inkConsumption.ToString() } }, "Serial='" + EscapeSqlLiteral(serial) + "'");
+                db.ExecuteNonQuery("update Head set TotalInkUsage = TotalInkUsage + @value where Serial = @Serial", new Dictionary<string, object> { { "@value", inkConsumption }, { "@Serial", serial } });
+                return true;
             }
             catch (Exception ex)
             {
