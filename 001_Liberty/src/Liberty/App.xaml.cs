@@ -20,6 +20,12 @@ namespace Liberty
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             ConfigFileHandler.LoadParameters();
+            // Critical errors in LibertyConfig.ini have been shown and the controller closed.
+            if (PrinterManager.LibertyIsShuttingDown)
+            {
+                Shutdown();
+                return;
+            }
 
             // The saved setting wins over the config file language, as in languageHandler.
             string lang = Settings.Default.language;

@@ -21,6 +21,11 @@ namespace Liberty
         /// </summary>
         public static async Task<MessageBoxResult> Show(MetroWindow owner, String Message, String caption = "", MessageBoxButton buttonlayout = MessageBoxButton.OK)
         {
+            // Before the main window exists (LibertyConfig.ini is read first), as in ShowSync.
+            if (owner == null)
+            {
+                return MessageBox.Show(Message, caption, buttonlayout);
+            }
             try
             {
                 MessageDialogStyle dialogstyle;
