@@ -1,9 +1,7 @@
 // Stand-in for Appccelerate.StateMachine's ActiveStateMachine: a state machine that runs events on its own worker thread.
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using Appccelerate.StateMachine.Machine;
-using Appccelerate.StateMachine.Machine.Events;
 
 namespace Appccelerate.StateMachine
 {
@@ -13,35 +11,14 @@ namespace Appccelerate.StateMachine
     /// fired by an action are run after it. Events fired before Start, or after Stop, wait in the
     /// queue until Start.
     /// </summary>
-    public class ActiveStateMachine<TState, TEvent>
+    public class ActiveStateMachine<TState, TEvent> : StateMachine<TState, TEvent>
     {
-        private readonly string name;
-        private readonly object sync = new object();
         private readonly object runLock = new object();
-        private readonly Queue<TEvent> queue = new Queue<TEvent>();
-        private readonly StateMachineCore<TState, TEvent> core;
         private Thread worker;
 
         public ActiveStateMachine(string name)
+            : base(name)
         {
-            this.name = name;
-            core = new StateMachineCore<TState, TEvent>(OnTransitionDeclined, OnTransitionExceptionThrown);
-        }
-
-        /// <summary>
-        /// Raised on the worker thread for an event that has no transition from the current state.
-        /// </summary>
-        public event EventHandler<TransitionEventArgs<TState, TEvent>> TransitionDeclined;
-
-        /// <summary>
-        /// Raised on the worker thread when an action throws. With no handler the exception is
-        /// left unhandled on the worker thread.
-        /// </summary>
-        public event EventHandler<TransitionExceptionEventArgs<TState, TEvent>> TransitionExceptionThrown;
-
-        public EventSyntax<TState, TEvent> In(TState state)
-        {
-            return core.In(state);
         }
 
         public void Initialize(TState initialState)
@@ -123,26 +100,6 @@ namespace Appccelerate.StateMachine
                     core.Fire(next);
                 }
             }
-        }
-
-        private void OnTransitionDeclined(TransitionEventArgs<TState, TEvent> e)
-        {
-            EventHandler<TransitionEventArgs<TState, TEvent>> handler = TransitionDeclined;
-            if (handler != null)
-            {
-                handler(this, e);
-            }
-        }
-
-        private bool OnTransitionExceptionThrown(TransitionExceptionEventArgs<TState, TEvent> e)
-        {
-            EventHandler<TransitionExceptionEventArgs<TState, TEvent>> handler = TransitionExceptionThrown;
-            if (handler == null)
-            {
-                return false;
-            }
-            handler(this, e);
-            return true;
         }
     }
 }

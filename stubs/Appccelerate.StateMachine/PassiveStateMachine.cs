@@ -1,8 +1,6 @@
 // Stand-in for Appccelerate.StateMachine's PassiveStateMachine: a state machine that runs events on the thread that fires them.
 using System;
-using System.Collections.Generic;
 using Appccelerate.StateMachine.Machine;
-using Appccelerate.StateMachine.Machine.Events;
 
 namespace Appccelerate.StateMachine
 {
@@ -12,35 +10,14 @@ namespace Appccelerate.StateMachine
     /// afterwards by the thread that is running, never re-entrantly. Events fired before Start,
     /// or after Stop, wait in the queue until Start.
     /// </summary>
-    public class PassiveStateMachine<TState, TEvent>
+    public class PassiveStateMachine<TState, TEvent> : StateMachine<TState, TEvent>
     {
-        private readonly string name;
-        private readonly object sync = new object();
-        private readonly Queue<TEvent> queue = new Queue<TEvent>();
-        private readonly StateMachineCore<TState, TEvent> core;
         private bool started;
         private bool executing;
 
         public PassiveStateMachine(string name)
+            : base(name)
         {
-            this.name = name;
-            core = new StateMachineCore<TState, TEvent>(OnTransitionDeclined, OnTransitionExceptionThrown);
-        }
-
-        /// <summary>
-        /// Raised for an event that has no transition from the current state.
-        /// </summary>
-        public event EventHandler<TransitionEventArgs<TState, TEvent>> TransitionDeclined;
-
-        /// <summary>
-        /// Raised when an action throws. With no handler the exception is thrown on out of Fire
-        /// (or Start); the events still queued then wait for the next Fire or Start.
-        /// </summary>
-        public event EventHandler<TransitionExceptionEventArgs<TState, TEvent>> TransitionExceptionThrown;
-
-        public EventSyntax<TState, TEvent> In(TState state)
-        {
-            return core.In(state);
         }
 
         public void Initialize(TState initialState)
@@ -136,26 +113,6 @@ namespace Appccelerate.StateMachine
                     throw;
                 }
             }
-        }
-
-        private void OnTransitionDeclined(TransitionEventArgs<TState, TEvent> e)
-        {
-            EventHandler<TransitionEventArgs<TState, TEvent>> handler = TransitionDeclined;
-            if (handler != null)
-            {
-                handler(this, e);
-            }
-        }
-
-        private bool OnTransitionExceptionThrown(TransitionExceptionEventArgs<TState, TEvent> e)
-        {
-            EventHandler<TransitionExceptionEventArgs<TState, TEvent>> handler = TransitionExceptionThrown;
-            if (handler == null)
-            {
-                return false;
-            }
-            handler(this, e);
-            return true;
         }
     }
 }
