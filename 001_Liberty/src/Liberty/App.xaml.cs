@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using Liberty.Properties;
 
 namespace Liberty
@@ -36,6 +37,9 @@ namespace Liberty
             try
             {
                 SetCulture(new CultureInfo(lang));
+                // The state names were built while the config was read, in the culture before.
+                MainController.EngineStatus.ReloadTranslationsDictionary();
+                MainController.PrintManagerSM.ReloadTranslationsDictionary();
             }
             catch (CultureNotFoundException)
             {
@@ -44,6 +48,16 @@ namespace Liberty
 
             MainWindow = new Window1();
             MainWindow.Show();
+        }
+
+        /// <summary>
+        /// An exception that nothing caught on the UI thread is logged, and Liberty keeps running
+        /// unless it is already exiting on purpose.
+        /// </summary>
+        private void Application_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        {
+            ApplicationLogger.Error("Unhandled exception on the UI thread", e.Exception);
+            e.Handled = !handledException;
         }
 
         private static void SetCulture(CultureInfo ci)

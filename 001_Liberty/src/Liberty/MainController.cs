@@ -107,7 +107,10 @@ namespace Liberty
             // Assigned last; print, pause and the paper sensor calls need it.
             printProcessor = processor;
 
-            StartReportSenderThread();
+            if (!ConfigFileHandler.DisableReportSending)
+            {
+                StartReportSenderThread();
+            }
         }
 
         /// <summary>

@@ -208,6 +208,19 @@ namespace Liberty
             string batchTimeoutText = ConfigFileHandler.batchModePrintingTimeOut.ToString();
             // The batch timeout text is set through Window1's UI thread helper.
             Window1.instance.UIThread(() => textBox_batchTimeOut.Text = batchTimeoutText);
+
+            // The stored values, against which Save decides what to change.
+            origTofAdjustment = PaperManager.TOFValue.ToString();
+            origBofAdjustment = PaperManager.BOFValue.ToString();
+            origCutterAdjustment = PaperManager.CutterValue.ToString();
+            PGFX_TofAdjustment = textbox_AdjustmentsTofPGFX.Text;
+            PGFX_BofAdjustment = textbox_AdjustmentsBofPGFX.Text;
+            PGFX_CutterAdjustment = textbox_AdjustmentsCutterPGFX.Text;
+            PGFX_LeftAdjustment = textbox_AdjustmentsLeftOffsetPGFX.Text;
+            origCIS_ManualLeftOffset = ConfigFileHandler.CIS_ManualLeftOffset;
+            origCIS_ManualLinerLabelDistance = ConfigFileHandler.CIS_ManualLinerLabelDistance;
+            origBatchModeEnabled = ConfigFileHandler.batchModePrintingEnabled;
+            origBatchModeTimeOut = ConfigFileHandler.batchModePrintingTimeOut;
         }
 
         

@@ -41,6 +41,7 @@ namespace Liberty
         {
             if (!bgWorker.IsBusy)
             {
+                querryEngine = true;
                 bgWorker.RunWorkerAsync();
             }
         }
