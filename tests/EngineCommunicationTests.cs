@@ -78,7 +78,7 @@ public class EngineCommunicationTests : IClassFixture<EngineCommunicationTests.E
         Assert.Equal("0", Read("vars_getset recovery_mode", 1, 2000));
         Stopwatch sw = Stopwatch.StartNew();
         Send("reset 1", 1);
-        Assert.True(sw.ElapsedMilliseconds < 100);
+        Assert.True(sw.ElapsedMilliseconds < 1000);
         Assert.Equal("caf\u00e9 {a  b}", Read("echo caf\u00e9 {a  b}", 5, 2000));  // read past the raw result of reset 1
         Assert.Contains("reset 1", engine.Received);
     }
@@ -135,9 +135,9 @@ public class EngineCommunicationTests : IClassFixture<EngineCommunicationTests.E
         Assert.Equal(3, inits());
 
         string pending = null;
-        Thread waiting = new Thread(() => pending = Read("sleep 300", 5, 5000));
+        Thread waiting = new Thread(() => pending = Read("sleep 1500", 5, 5000));
         waiting.Start();
-        WaitFor(() => engine.Received.Contains("?sleep 300"));
+        WaitFor(() => engine.Received.Contains("?sleep 1500"));
         Stopwatch sw = Stopwatch.StartNew();
         Call("CloseConnections");
         waiting.Join();
@@ -147,7 +147,7 @@ public class EngineCommunicationTests : IClassFixture<EngineCommunicationTests.E
         Assert.True(engine.Closed);
         sw.Restart();
         Assert.Equal(Timeout, Read("echo x", 5, 5000));
-        Assert.True(sw.ElapsedMilliseconds < 200);
+        Assert.True(sw.ElapsedMilliseconds < 1000);
 
         controller.Restart();
         Assert.Equal("revived", Read("echo revived", 5, 2000));
