@@ -15,11 +15,6 @@ namespace Liberty.Keyboard
             DependencyProperty.RegisterAttached("TouchScreenKeyboard", typeof(bool), typeof(TouchScreenKeyboard),
                 new FrameworkPropertyMetadata(false, OnTouchScreenKeyboardChanged));
 
-        public static bool GetTouchScreenKeyboard(DependencyObject element)
-        {
-            return (bool)element.GetValue(TouchScreenKeyboardProperty);
-        }
-
         public static void SetTouchScreenKeyboard(DependencyObject element, bool value)
         {
             element.SetValue(TouchScreenKeyboardProperty, value);
