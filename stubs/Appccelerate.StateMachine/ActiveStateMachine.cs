@@ -21,27 +21,17 @@ namespace Appccelerate.StateMachine
         {
         }
 
-        public void Initialize(TState initialState)
+        internal override bool IsRunning
         {
-            lock (sync)
-            {
-                if (worker != null)
-                {
-                    throw new InvalidOperationException("State machine " + name + " is running and cannot be initialized.");
-                }
-                core.Initialize(initialState);
-            }
+            get { return worker != null; }
         }
 
         public void Start()
         {
             lock (sync)
             {
-                if (!core.IsInitialized)
-                {
-                    throw new InvalidOperationException("State machine " + name + " must be initialized before it is started.");
-                }
-                if (worker != null)
+                CheckInitialized();
+                if (IsRunning)
                 {
                     return;
                 }

@@ -20,16 +20,9 @@ namespace Appccelerate.StateMachine
         {
         }
 
-        public void Initialize(TState initialState)
+        internal override bool IsRunning
         {
-            lock (sync)
-            {
-                if (started)
-                {
-                    throw new InvalidOperationException("State machine " + name + " is running and cannot be initialized.");
-                }
-                core.Initialize(initialState);
-            }
+            get { return started; }
         }
 
         /// <summary>
@@ -39,11 +32,8 @@ namespace Appccelerate.StateMachine
         {
             lock (sync)
             {
-                if (!core.IsInitialized)
-                {
-                    throw new InvalidOperationException("State machine " + name + " must be initialized before it is started.");
-                }
-                if (started)
+                CheckInitialized();
+                if (IsRunning)
                 {
                     return;
                 }

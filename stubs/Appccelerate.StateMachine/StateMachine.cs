@@ -40,6 +40,34 @@ namespace Appccelerate.StateMachine
             return core.In(state);
         }
 
+        public void Initialize(TState initialState)
+        {
+            lock (sync)
+            {
+                if (IsRunning)
+                {
+                    throw new InvalidOperationException("State machine " + name + " is running and cannot be initialized.");
+                }
+                core.Initialize(initialState);
+            }
+        }
+
+        /// <summary>
+        /// True between Start and Stop; read under sync.
+        /// </summary>
+        internal abstract bool IsRunning { get; }
+
+        /// <summary>
+        /// Called under sync by Start.
+        /// </summary>
+        internal void CheckInitialized()
+        {
+            if (!core.IsInitialized)
+            {
+                throw new InvalidOperationException("State machine " + name + " must be initialized before it is started.");
+            }
+        }
+
         private void OnTransitionDeclined(TransitionEventArgs<TState, TEvent> e)
         {
             EventHandler<TransitionEventArgs<TState, TEvent>> handler = TransitionDeclined;
