@@ -297,26 +297,25 @@ namespace Liberty
                         default:
                             break;
                     }
-                    switch (SQLiteLogHandler.GetParameter("stopBits"))
+                    switch (SQLiteLogHandler.GetParameter("stopBits").ToLower())
                     {
                         case "0":
                         case "none":
-                        case "None":
                             stopBits = StopBits.None;
                             break;
 
                         case "1":
-                        case "One":
+                        case "one":
                             stopBits = StopBits.One;
                             break;
 
                         case "2":
-                        case "Two":
+                        case "two":
                             stopBits = StopBits.Two;
                             break;
 
                         case "1.5":
-                        case "OnePointFive":
+                        case "onepointfive":
                             stopBits = StopBits.OnePointFive;
                             break;
 
