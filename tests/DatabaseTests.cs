@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
 using Liberty;
 using Xunit;
 
+/// <summary>
+/// The database at start (PrinterInit.CheckDB, whose callers show WPF windows, so the chain starts at
+/// its call) and paper profiles (PaperHandlingWindow's save, list, Load and Delete handlers name WPF
+/// controls, so the test makes their database calls in their order).
+/// </summary>
 public class DatabaseTests
 {
     public DatabaseTests()
@@ -20,5 +32,29 @@ public class DatabaseTests
         Assert.Equal("45", SQLiteLogHandler.GetParameter("CFH_BatchModeTimeOut"));
         Assert.True(SQLiteLogHandler.SetParameter("CFH_BatchModeTimeOut", "60"));
         Assert.Equal("60", SQLiteLogHandler.GetParameter("CFH_BatchModeTimeOut"));
+    }
+
+    [Fact]
+    public void SavedPaperProfileIsListedThenLoadedAndDeletedThroughItsListEntry()
+    {
+        SQLiteLogHandler.CheckAndUpdateDBVersion(1, 4);
+        string name = "P" + Guid.NewGuid().ToString("N");
+        XmlSerializer serializer = new XmlSerializer(typeof(PaperProfileData));
+        StringWriter xml = new StringWriter();
+        serializer.Serialize(xml, new PaperProfileData { profile_name = name, tof = "12" });
+        // okProfileSave_button_Click
+        SQLiteLogHandler.InsertInto("tblPaperProfiles", new Dictionary<string, string> { { "Name", name },
+            { "Date", DateTime.Now.ToString(CultureInfo.InvariantCulture) }, { "DataObject", xml.ToString() } });
+
+        // loadFromDatabase makes the list's entries; Load and Delete read the ID from the selected one's text.
+        DataRow row = SQLiteLogHandler.GetAbstractParameter("tblPaperProfiles", "ID,Name,Date", "").Select().Single(r => r[1].ToString() == name);
+        ListBoxEntry entry = new ListBoxEntry { ID = row[0].ToString(), Name = row[1].ToString() };
+        long profileId;
+        Assert.True(long.TryParse(entry.ToString(), out profileId));
+        string data = SQLiteLogHandler.GetAbstractParameter("tblPaperProfiles", "DataObject", "ID=" + profileId).Rows[0][0].ToString();
+        PaperProfileData profile = (PaperProfileData)serializer.Deserialize(new StringReader(data));
+        Assert.Equal(name + " 12", profile.profile_name + " " + profile.tof);
+        Assert.True(SQLiteLogHandler.DeleteRow("tblPaperProfiles", "ID=" + profileId));
+        Assert.Equal("0", TestEnvironment.Sql("select count(*) from tblPaperProfiles where Name = @0", name));
     }
 }

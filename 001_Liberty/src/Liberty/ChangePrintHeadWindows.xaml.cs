@@ -211,7 +211,7 @@ namespace Liberty
                 button1.IsEnabled = true;
                 button1.Visibility = Visibility.Visible;
                 // The label becomes Close so the operator can leave the window after a failure.
-                button1.Content = LocalStrings.Close;
+                button1.Text = LocalStrings.Close;
                 messageBox.Text = LocalStrings.Error1;
                 labelStep4.Background = Brushes.DimGray;
                 labelStep3.Opacity = 0.6;

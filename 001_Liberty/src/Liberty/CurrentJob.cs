@@ -17,7 +17,15 @@ namespace Liberty
         /// </summary>
         public static double labelHeight;
 
-        public static int lastPrintedLabelIndex;
+        private static int _lastPrintedLabelIndex;
+        /// <summary>
+        /// Labels of the current copy printed so far; the main window shows it (GUIInterface).
+        /// </summary>
+        public static int lastPrintedLabelIndex
+        {
+            get { return _lastPrintedLabelIndex; }
+            set { _lastPrintedLabelIndex = value; GUIInterface.Instance.lastPrintedLabelIndex = value; }
+        }
         /// <summary>
         /// Printed labels not yet written to the statistics; cleared by the statistics writer.
         /// </summary>

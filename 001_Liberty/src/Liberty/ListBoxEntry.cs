@@ -10,5 +10,13 @@ namespace Liberty
         public string ID { get; set; }
         public string Name { get; set; }
         public DateTime Timestamp { get; set; }
+
+        /// <summary>
+        /// The ID: Load and Delete read the selected profile's ID from it.
+        /// </summary>
+        public override string ToString()
+        {
+            return ID;
+        }
     }
 }

@@ -94,6 +94,7 @@ namespace Liberty
             // precede the handler hookup, because the handler writes data.HeaderItem.
             data = new NotificationBarData(this);
             InitializeComponent();
+            NotificationBackground.DataContext = data;
             notificationQueue.CollectionChanged += new NotifyCollectionChangedEventHandler(NotificationQueueChanged);
         }
 

@@ -20,6 +20,7 @@ namespace Liberty
         public NotificationDetailsWindow(ObservableCollectionEx<NotificationItem> notifications)
         {
             InitializeComponent();    
+            NotificationList.ItemsSource = notifications;
             // Newest notifications first.
             NotificationList.Items.SortDescriptions.Add(new SortDescription("timestamp", ListSortDirection.Descending));
             // The window stays subscribed to the bar's queue so the list is re-sorted on each

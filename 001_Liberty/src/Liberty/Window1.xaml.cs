@@ -880,7 +880,8 @@ namespace Liberty
             var cb = sender as ComboBox;
             var item = cb.SelectedItem as KeyValuePair<string, string>?;
 
-            if (item != null)
+            // The selection follows CurrentLanguage one way: only a choice that differs from it is the user's
+            if (item != null && cb.SelectedIndex != GUIInterface.Instance.CurrentLanguage)
             {
                 languageHandler.Instance.changeCulture(item.Value.Key);
             }
