@@ -6,9 +6,9 @@ using System.Threading;
 using Liberty;
 using Xunit;
 
-// Job 24 (applicator line protocol) and job 23 (database logging). Under Mono the protocol runs up
-// to StringToCommand: relayCommand refers to Window1 and the controller's constructor calls
-// pickConnection (MetroMessageBox).
+// Applicator line protocol and database logging. Under Mono the protocol runs up to
+// StringToCommand: relayCommand refers to Window1 and the controller's constructor calls
+// pickConnection (MetroMessageBox). The logging runs from the DB write thread down.
 public class ApplicatorAndLoggingTests
 {
     private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
@@ -19,7 +19,7 @@ public class ApplicatorAndLoggingTests
         SQLiteLogHandler.CheckAndUpdateDBVersion(1, 4);
     }
 
-    private static string Q(string sql) => SQLiteLogHandler.StringQuery(sql);
+    private static string Q(string sql, params object[] values) => TestEnvironment.Sql(sql, values);
 
     [Theory]
     [InlineData("start\r", "START")]
@@ -71,9 +71,8 @@ public class ApplicatorAndLoggingTests
     public void DBWriteThreadWritesEventsPartsAndJobCounters()
     {
         string id = Guid.NewGuid().ToString("N").Substring(0, 8);
-        string engine = "E" + id, head = "H" + id, at12 = "' and PrintingSpeed = 12";
-        string engineRow = Counters + "tblCountersByPrintEngine where PartUniqueID = '" + engine + at12;
-        string headRow = Counters + "tblCountersByPrintHead where PartUniqueID = '" + head + at12;
+        string engine = "E" + id, head = "H" + id, at12 = " where PartUniqueID = @0 and PrintingSpeed = 12";
+        string engineRow = Counters + "tblCountersByPrintEngine" + at12, headRow = Counters + "tblCountersByPrintHead" + at12;
         // Readings above every stored one, so each column's job consumption is exactly its step.
         long b = 1000 + Convert.ToInt64(Q("select max(max(InkC_P,InkM_P,InkY_P,InkK1_P,InkK2_P,InkC_M,InkM_M,InkY_M,InkK1_M,InkK2_M,"
             + "InkC_O,InkM_O,InkY_O,InkK1_O,InkK2_O)) from tblCountersLastJob"));
@@ -86,10 +85,10 @@ public class ApplicatorAndLoggingTests
                 new CheckPartReplacementParameters(SQLiteLogHandler.KEY_PRINTENGINE, engine),
                 new CheckPartReplacementParameters(SQLiteLogHandler.KEY_PRINTHEAD, " " + head + " "),
                 new InsertStatusReportRowParameters(Ink(b, 0), SQLiteLogHandler.KEY_JOB_STARTED, 12));
-            Assert.Equal("3 3", Q("select count(*) from tblCountersByPrintEngine where PartUniqueID = '" + engine + "'")
-                + " " + Q("select count(*) from tblCountersByPrintHead where PartUniqueID = '" + head + "'"));
+            Assert.Equal("3 3", Q("select count(*) from tblCountersByPrintEngine where PartUniqueID = @0", engine)
+                + " " + Q("select count(*) from tblCountersByPrintHead where PartUniqueID = @0", head));
             Assert.Equal("0 0 0 0 0 0", Q(Job + " from tblCountersLastJob where Key = 4"));
-            string engineAtStart = Q(engineRow), headAtStart = Q(headRow), totalAtStart = Q(Counters + "tblCountersTotal");
+            string engineAtStart = Q(engineRow, engine), headAtStart = Q(headRow, head), totalAtStart = Q(Counters + "tblCountersTotal");
             string lastEvent = Q("select ifnull(max(Key), 0) from tblEvent");
 
             // Job end (Window1.saveStatisticalDataToDBCore); the same engine reported again adds nothing.
@@ -100,18 +99,18 @@ public class ApplicatorAndLoggingTests
                 new CheckPartReplacementParameters(SQLiteLogHandler.KEY_PRINTENGINE, engine),
                 new CheckInkReplacementParameters(SQLiteLogHandler.KEY_INK_C, "C" + id, Ink(7, 0)));
 
-            Assert.Equal("102 Job Printed", Q("select EventType||' '||EventDesc from tblEvent where Key > " + lastEvent));
+            Assert.Equal("102 Job Printed", Q("select EventType||' '||EventDesc from tblEvent where Key > @0", long.Parse(lastEvent)));
             Assert.Equal("15 30 45 25.5 3 40.25", Q(Job + " from tblCountersLastJob where Key = 4"));
             Assert.Equal("1 15 40.25", Q("select InkC_P||' '||InkK2_O||' '||PrintedArea from tblCountersLastJob where Key = 3"));
             Assert.Equal("7 17 27 " + id, Q("select InkC_P||' '||InkC_M||' '||InkC_O from tblCountersLastJob where Key = 2") + " "
                 + Q("select substr(PartUniqueID, 2) from tblPartReplacements where PartName = 'InkC' order by Key desc limit 1"));
-            Assert.Equal("1 " + head, Q("select count(*) from tblPartReplacements where PartUniqueID = '" + engine + "'") + " "
+            Assert.Equal("1 " + head, Q("select count(*) from tblPartReplacements where PartUniqueID = @0", engine) + " "
                 + Q("select PartUniqueID from tblPartReplacements where PartName = 'PrintHead' order by Key desc limit 1"));
 
             // Engine, head and overall rows: the job's ink, length, labels and area are added; cuts are
             // set on the engine and overall rows.
-            Assert.Equal(AddJob(engineAtStart, 17), N(Q(engineRow)));
-            Assert.Equal(AddJob(headAtStart, null), N(Q(headRow)));
+            Assert.Equal(AddJob(engineAtStart, 17), N(Q(engineRow, engine)));
+            Assert.Equal(AddJob(headAtStart, null), N(Q(headRow, head)));
             Assert.Equal(AddJob(totalAtStart, 17), N(Q(Counters + "tblCountersTotal")));
         }
         finally
@@ -140,28 +139,26 @@ public class ApplicatorAndLoggingTests
         long old = HelperUtils.DateTimeToUnixTimeStamp(DateTime.UtcNow.AddDays(-50)), now = HelperUtils.DateTimeToUnixTimeStamp(DateTime.UtcNow);
         string columns = "insert into Statistics (Type, PageCount, LastPrintedIndex, totalLength, inkConsumption, PrintedArea, JobsIncluded, Timestamp) values ";
         MethodInfo maintain = typeof(BackgroundProcessManager).GetMethod("maintainJobData", Any);
-        string lastMaintenance = SQLiteLogHandler.GetParameter("LastDBMaintenance"), lastId = Q("select ifnull(max(ID), 0) from Statistics");
+        string lastMaintenance = SQLiteLogHandler.GetParameter("LastDBMaintenance");
         try
         {
             SQLiteLogHandler.SetParameter("LastDBMaintenance", DateTime.UtcNow.AddDays(-41).ToShortDateString());
-            SQLiteLogHandler.RunNonQuery(columns + "(1, 4, 3, 10.5, 100, 20.5, 1, " + old + "), (2, 6, 5, 2.5, 50, 4.5, 1, " + old
-                + "), (1, 9, 9, 1, 1, 1, 1, " + now + ")");
+            Q(columns + "(1, 4, 3, 10.5, 100, 20.5, 1, @0), (2, 6, 5, 2.5, 50, 4.5, 1, @0), (1, 9, 9, 1, 1, 1, 1, @1)", old, now);
             int before = Convert.ToInt32(Q("select count(*) from Statistics"));
 
             maintain.Invoke(BackgroundProcessManager.Instance, null);
             Assert.Equal("2 10 8 13.0 150 25.0 False", Q("select JobsIncluded||' '||PageCount||' '||LastPrintedIndex||' '||totalLength||' '||inkConsumption||' '||PrintedArea||' '||Roll2Roll"
                 + " from Statistics where Type = 3 order by ID desc limit 1"));
-            Assert.Equal("0 " + (before - 1), Q("select count(*) from Statistics where Type < 3 and Timestamp < " + (old + 60)) + " " + Q("select count(*) from Statistics"));
+            Assert.Equal("0 " + (before - 1), Q("select count(*) from Statistics where Type < 3 and Timestamp < @0", old + 60) + " " + Q("select count(*) from Statistics"));
             Assert.Equal(DateTime.UtcNow.ToShortDateString(), SQLiteLogHandler.GetParameter("LastDBMaintenance"));
 
             // The next run within 40 days leaves old rows alone.
-            SQLiteLogHandler.RunNonQuery(columns + "(1, 4, 3, 10.5, 100, 20.5, 1, " + old + ")");
+            Q(columns + "(1, 4, 3, 10.5, 100, 20.5, 1, @0)", old);
             maintain.Invoke(BackgroundProcessManager.Instance, null);
-            Assert.Equal("1", Q("select count(*) from Statistics where Type < 3 and Timestamp < " + (old + 60)));
+            Assert.Equal("1", Q("select count(*) from Statistics where Type < 3 and Timestamp < @0", old + 60));
         }
         finally
         {
-            SQLiteLogHandler.RunNonQuery("delete from Statistics where ID > " + lastId + " or Timestamp = " + old);
             SQLiteLogHandler.SetParameter("LastDBMaintenance", lastMaintenance);
         }
     }

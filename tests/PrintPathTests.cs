@@ -14,7 +14,7 @@ using Liberty;
 using Xunit;
 
 /// <summary>
-/// Print path (job 3) and engine events (job 6). Under Mono neither chain runs whole: the actions of
+/// Print path and engine events. Under Mono neither chain runs whole: the actions of
 /// the job and engine state machines (both FireConsequentJobQueueProcess), PrintSteps.doJobEndTasks
 /// and sendToEngine, and EventMonitorLogic reference WPF types and cannot be compiled. The tests drive
 /// the parts below them; the engine's command port is a fake on 127.0.0.1:7359 that answers queries.
@@ -73,8 +73,6 @@ public class PrintPathTests : IDisposable
         CurrentJob.descriptor = null;
         CurrentJob.jobLength = 0;
         CurrentJob.StartOfSeparateCopy();
-        SQLiteLogHandler.RunNonQuery("delete from Statistics where PrintHead='PH-" + id + "'; delete from Head where UniqueId='U-" + id
-            + "'; delete from tblPartReplacements where PartUniqueID like '_" + id + "'");
     }
 
     void Serve()
@@ -157,14 +155,16 @@ public class PrintPathTests : IDisposable
         // Ink baseline at WentPrinting, three page ends from the event monitor, ink after the job in doJobEndTasks.
         CurrentJob.inkDropCountBeforeJob = 1000000;
         CurrentJob.lastPrintedLabelIndex = 3;
+        // The main window's progress fields (GUIInterface) follow the job's printed labels.
+        Assert.Equal("3 / 3 0", GUIInterface.Instance.labelsPrinted + " " + GUIInterface.Instance.remainingLabelCount);
         CurrentJob.inkDropCountAfterJob = 1300000;
-        string Head = "select Serial, PowerOn, TotalInkUsage from Head where UniqueId='U-" + id + "'";
+        string Head = "select Serial||' '||PowerOn||' '||TotalInkUsage from Head where UniqueId = @0";
         Assert.True(SQLiteLogHandler.saveCurrentJobData());
 
         DataRow job1 = Row("select * from Statistics order by ID desc limit 1");
         Assert.Equal("1 Label 3 3 2 1.5 5806.44 114.3 300000 PH-" + id + " 12", string.Join(" ", job1["Type"], job1["Media_type"], job1["PageCount"], job1["LastPrintedIndex"],
             job1["imageWidth"], job1["imageHeight"], job1["PrintedArea"], Math.Round((double)job1["totalLength"], 2), job1["inkConsumption"], job1["PrintHead"], job1["PrintSpeed"]));
-        Assert.Equal("PH-" + id + " 7 300000", string.Join(" ", Row(Head).ItemArray));
+        Assert.Equal("PH-" + id + " 7 300000", TestEnvironment.Sql(Head, "U-" + id));
 
         // The same job stopped before its first page: no ink baseline, so "0" and the head total is kept;
         // the known head is updated, not added again.
@@ -172,8 +172,8 @@ public class PrintPathTests : IDisposable
         Assert.True(SQLiteLogHandler.saveCurrentJobData());
         DataRow job2 = Row("select * from Statistics order by ID desc limit 1");
         Assert.Equal("0 0 0", string.Join(" ", job2["LastPrintedIndex"], job2["PrintedArea"], job2["inkConsumption"]));
-        Assert.Equal("PH-" + id + " 7 300000", string.Join(" ", Row(Head).ItemArray));
-        Assert.Equal(1L, Row(Head.Replace("Serial, PowerOn, TotalInkUsage", "count(*)"))[0]);
+        Assert.Equal("PH-" + id + " 7 300000", TestEnvironment.Sql(Head, "U-" + id));
+        Assert.Equal("1", TestEnvironment.Sql("select count(*) from Head where UniqueId = @0", "U-" + id));
         job.Dispose();
     }
 
@@ -195,8 +195,8 @@ public class PrintPathTests : IDisposable
             SQLiteLogHandler.FlushDBQ();
         }
 
-        Assert.Equal("InkC=n InkM=a InkY=w InkK1=1 InkK2=2", Row("select group_concat(PartName || '=' || substr(PartUniqueID, 1, 1), ' ') from "
-            + "(select * from tblPartReplacements where PartUniqueID like '_" + id + "' order by Key)")[0]);
+        Assert.Equal("InkC=n InkM=a InkY=w InkK1=1 InkK2=2", TestEnvironment.Sql("select group_concat(PartName || '=' || substr(PartUniqueID, 1, 1), ' ') from "
+            + "(select * from tblPartReplacements where PartUniqueID like @0 order by Key)", "_" + id));
         DataRow counters = Row("select InkC_P, InkC_M, InkC_O, InkM_O, InkY_O, InkK1_O, InkK2_P, InkK2_M, InkK2_O from tblCountersLastJob where Key = 2");
         Assert.Equal("11 12 13 23 33 43 51 52 53", string.Join(" ", counters.ItemArray));
     }

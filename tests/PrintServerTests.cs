@@ -9,7 +9,7 @@ using Liberty;
 using Xunit;
 
 /// <summary>
-/// Network print server (job 2) and job recovery at start (job 20). Every NetworkPrintServer
+/// Network print server and job recovery at start. Every NetworkPrintServer
 /// method on the receive path (the listener's state machine, serviceClient, parsePrnFile,
 /// createBatchJob, submitJobs) references WPF types, so under Mono the tests drive
 /// ZJParser.getJobDescriptor as parsePrnFile and createBatchJob call it.

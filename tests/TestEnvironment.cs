@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Liberty;
 using Xunit;
 
@@ -28,5 +30,20 @@ public static class TestEnvironment
     /// </summary>
     public static void Use()
     {
+    }
+
+    /// <summary>
+    /// SQL on Liberty's database with its values as parameters @0, @1, ...: a select through
+    /// SQLiteDatabase's parameterised ExecuteScalar (first column of the first row), any other
+    /// statement through its parameterised ExecuteNonQuery.
+    /// </summary>
+    public static string Sql(string sql, params object[] values)
+    {
+        object db = typeof(SQLiteLogHandler).GetField("db", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Dictionary<string, object> parameters = new Dictionary<string, object>();
+        for (int i = 0; i < values.Length; i++) parameters.Add("@" + i, values[i]);
+        MethodInfo run = db.GetType().GetMethod(sql.StartsWith("select") ? "ExecuteScalar" : "ExecuteNonQuery", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+            null, new[] { typeof(string), typeof(Dictionary<string, object>) }, null);
+        return Convert.ToString(run.Invoke(db, new object[] { sql, parameters }));
     }
 }

@@ -7,8 +7,8 @@ namespace Appccelerate.StateMachine
     /// <summary>
     /// Fire runs the event on the calling thread before it returns. An event fired while the
     /// machine is already running one (from an action, or from another thread) is queued and run
-    /// afterwards by the thread that is running, never re-entrantly. Events fired before Start,
-    /// or after Stop, wait in the queue until Start.
+    /// afterwards by the thread that is running, never re-entrantly. Events fired before Start
+    /// wait in the queue until Start.
     /// </summary>
     public class PassiveStateMachine<TState, TEvent> : StateMachine<TState, TEvent>
     {
@@ -47,17 +47,6 @@ namespace Appccelerate.StateMachine
             RunQueue();
         }
 
-        /// <summary>
-        /// The event being run finishes; later events stay queued until Start.
-        /// </summary>
-        public void Stop()
-        {
-            lock (sync)
-            {
-                started = false;
-            }
-        }
-
         public void Fire(TEvent evnt)
         {
             lock (sync)
@@ -73,8 +62,8 @@ namespace Appccelerate.StateMachine
         }
 
         /// <summary>
-        /// Runs queued events one after the other until the queue is empty or the machine is
-        /// stopped. Only one thread at a time is in here (the one that set executing).
+        /// Runs queued events one after the other until the queue is empty. Only one thread at a
+        /// time is in here (the one that set executing).
         /// </summary>
         private void RunQueue()
         {
@@ -83,7 +72,7 @@ namespace Appccelerate.StateMachine
                 TEvent next;
                 lock (sync)
                 {
-                    if (!started || queue.Count == 0)
+                    if (queue.Count == 0)
                     {
                         executing = false;
                         return;

@@ -76,10 +76,7 @@ namespace Appccelerate.StateMachine.Machine
                 return;
             }
 
-            if (transition.HasTarget)
-            {
-                currentState = transition.Target;
-            }
+            currentState = transition.Target;
             foreach (Action action in transition.Actions)
             {
                 try

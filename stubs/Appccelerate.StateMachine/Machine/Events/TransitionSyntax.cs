@@ -16,7 +16,6 @@ namespace Appccelerate.StateMachine.Machine.Events
         public TransitionSyntax<TState, TEvent> Goto(TState target)
         {
             transition.Target = target;
-            transition.HasTarget = true;
             return this;
         }
 
