@@ -403,12 +403,12 @@ namespace CyvoLor
             do
             {
                 Thread.Sleep(1000);
-                rslt = checkRENLAREXServiceInstalled(task, callback);
-                if (rslt.status == "Not installed!")
+                rslt = checkRENLAREXServiceStatus(task, callback);
+                if (rslt.status == "service stopped" || rslt.status == "service not installed!")
                 {
                     break;
                 }
-            } while (cnt-- > 10);
+            } while (cnt-- > 0);
 
 
             rslt = startRENLAREXService(task, callback);
