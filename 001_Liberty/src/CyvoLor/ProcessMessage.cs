@@ -44,7 +44,8 @@ public static class ProcessMessage
                         
         public static void CheckContainerExistence(CommandMessage msg)
         {
-            var returnedValue = KeyManagement.checkContainerExistence(msg.ContainerName, false);
+            var isMachineStore = (msg.ContainerType == StringEncryption.ID.MachineStore(false)) ? true : false;
+            var returnedValue = KeyManagement.checkContainerExistence(msg.ContainerName, isMachineStore);
             var returnMessage = StringEncryption.ID.CheckContainerExistence(false) + " "+ msg.Do + " " + msg.CommandID + " " + returnedValue;
             
             msg.processed = true;
