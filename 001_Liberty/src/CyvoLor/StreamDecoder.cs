@@ -269,7 +269,7 @@ namespace CyvoLor
             while (true)
             {
                 setActualCount(pm);
-                for (int iteration = 0; iteration < pm.numOfIterations; iteration++)
+                for (int iteration = iterationCount; iteration < pm.numOfIterations; iteration++)
                 {
                     //copy one block of bytes from the byte stream to the byteList
                     for (int j = 0; j < pm.numOfBytes; j++)
