@@ -50,6 +50,8 @@ namespace CyvoLor
                 do
                 {
                     bytesRead = inpStream.Read(buffer, 0, buffer.Length);
+                    if (bytesRead < buffer.Length)
+                        Array.Clear(buffer, bytesRead, buffer.Length - bytesRead);
                     bool result = providesReliableLocation(ref locations, ref buffer, totalBytesRead);
                     totalBytesRead += bytesRead;
                 } while (bytesRead > 0);
@@ -96,7 +98,7 @@ namespace CyvoLor
                             len = headerLength;
 
                         bytesRead = inpStream.Read(buffer, 0, len);
-                        xhFile.Write(buffer, 0, len);
+                        xhFile.Write(buffer, 0, bytesRead);
                         headerLength -= bytesRead;
                     }
                     xhFile.Flush();
@@ -122,7 +124,7 @@ namespace CyvoLor
                         bytesRead = inpStream.Read(buffer, 0, len);
                         if (bytesRead <= 0)
                             break;
-                        zFile.Write(buffer, 0, len);
+                        zFile.Write(buffer, 0, bytesRead);
                         toRead -= bytesRead;
 
                     }
@@ -194,7 +196,9 @@ namespace CyvoLor
                     {
                         byte[] second = new byte[4];
                         Buffer.BlockCopy(buffer, j + 4, second, 0, 4);
-                        i += (BitConverter.ToInt32(second, 0));
+                        int skip = BitConverter.ToInt32(second, 0);
+                        i += skip;
+                        j += skip;
                     }
                 }
                 j++;
