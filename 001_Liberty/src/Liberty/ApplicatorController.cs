@@ -379,12 +379,14 @@ namespace Liberty {
             if (ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.PRINTonRECIEVE)
             {
                 waitingOnApplicatorSignal.Set();
-                // Drops a start signal from an earlier START so this job waits for a fresh one.
+                // Drops a start signal from an earlier START; while printing is still started
+                // the job does not wait for another one.
                 applicatorStartFlag.WaitOne(0); // reset start flag to the start
 
                 // BLOCK: wait for start or cancel command
-                WaitHandle.WaitAny(new WaitHandle[] { applicatorStartFlag,
-                                                      ApplicatorController.isPrintingCancelled });
+                if (!isPrintingStarted.WaitOne(0))
+                    WaitHandle.WaitAny(new WaitHandle[] { applicatorStartFlag,
+                                                          ApplicatorController.isPrintingCancelled });
                 if (isPrintingStarted.WaitOne(0) && !isPrintingCancelled.WaitOne(0))
                 {
                     MainController.PrintManagerSM.FirePrintStateEvent(MainController.PrintManagerSM.PrintEventID.WentConnect, null);
