@@ -35,11 +35,11 @@ namespace Liberty {
                 int rawStatusValue = Convert.ToInt32(rawStatus, 16);
 
                 // Check for ready
-                if ((rawStatusValue & 0x80010000L) == 0x00000100)
+                if ((rawStatusValue & 0x80010100L) == 0x00000100)
                     PrinterReady = "Y";
 
                 // Check for Maintenance running
-                if ( (rawStatusValue & 0x00002B00) == 0x00000002)
+                if ( (rawStatusValue & 0x00002B02) == 0x00000002)
                     MaintenanceRunning = "Y";
 
                 // Ink flags are taken from bits 8–15 and need a non-zero low byte. InkOut is set
@@ -54,7 +54,7 @@ namespace Liberty {
                     InkOut = "Y";
 
                 // Check for paper
-                if ( (rawStatusValue & 0x00000900) == 0x00000C00 )
+                if ( (rawStatusValue & 0x00000D00) == 0x00000C00 )
                     NoPaper = "Y";
 
                 // Five Y/N characters in fixed order, for example "STA=YNNNN\n" when only ready is
