@@ -27,7 +27,7 @@ namespace Liberty{
             set { SetValue(ImageHeightProperty, value); }
         }
 
-        public static readonly DependencyProperty TextBoxHeightProperty = DependencyProperty.Register("TextBoxHeight", typeof(object),typeof(CompositeButton),new PropertyMetadata("Auto"));
+        public static readonly DependencyProperty TextBoxHeightProperty = DependencyProperty.Register("TextBoxHeight", typeof(object),typeof(CompositeButton),new PropertyMetadata(double.NaN));
         [System.ComponentModel.TypeConverter(typeof(LengthConverter))]
         public double TextBoxHeight {
             get { return (double)GetValue(TextBoxHeightProperty); }
