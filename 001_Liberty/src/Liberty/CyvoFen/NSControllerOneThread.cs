@@ -2581,12 +2581,12 @@ namespace Liberty.CyvoFen
 
             internal void CalibrateMoveBack(int distance)
             {
-               this.controller.sendCommand("servo_move PrintZone [pp_spd 6 ips] -[pp_enc " + distance +" mm] servo_wait PrintZone -1",priority: 3);
+               this.controller.sendCommand("servo_move PrintZone [pp_spd 6 ips] -[pp_enc " + distance +" mm]; servo_wait PrintZone -1",priority: 3);
             }
 
             internal void CalibrateMoveForward(int distance)
             {
-                this.controller.sendCommand("servo_move PrintZone [pp_spd 6 ips] [pp_enc " + distance + " mm] servo_wait PrintZone -1", priority: 2);
+                this.controller.sendCommand("servo_move PrintZone [pp_spd 6 ips] [pp_enc " + distance + " mm]; servo_wait PrintZone -1", priority: 2);
             }
 
             internal void AlignPaper()
