@@ -134,7 +134,14 @@ namespace Liberty
                     {
                         // Shutting the socket makes a Read blocked in the monitor thread return
                         // with an error instead of waiting for the next packet.
-                        EventMonitorSocket.Client.Shutdown(SocketShutdown.Both);
+                        try
+                        {
+                            EventMonitorSocket.Client.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                            // A socket that never connected cannot be shut; it is still closed below.
+                        }
                         EventMonitorSocket.Close();
                         EventMonitorSocket = null;
                     }
@@ -154,13 +161,13 @@ namespace Liberty
             }
         }
         /// <summary>
-        /// Both calls run on this object, so the restarted thread uses the address this instance
-        /// read in its constructor.
+        /// The restart runs on the current singleton, so the restarted thread belongs to the
+        /// instance that later Stop and subscribe calls reach through Instance.
         /// </summary>
         public void ResetEventMonitor()
         {
             StopEventMonitor();
-            StartEventMonitor();
+            Instance.StartEventMonitor();
         }
         /*
          * loop that monitors the events from the CyvoFen
@@ -299,6 +306,11 @@ namespace Liberty
                         while (i < size)
                         {
                             int read = stream.Read(buffer, i, 20 - i);	// read each packet
+                            if (read == 0)
+                            {
+                                // The engine closed the connection; the outer catch reconnects.
+                                throw new System.IO.IOException("Event connection closed by engine");
+                            }
                             i += read;	//all bytes read in for one packet, go to next
                         }
                     }
