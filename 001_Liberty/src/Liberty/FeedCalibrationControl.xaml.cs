@@ -88,13 +88,14 @@ namespace Liberty
             }
             catch (Exception)
             {
-                // Text that does not parse counts as zero, which passes the limit and sends
-                // 1000000.
-                measurement = 0.0;
+                // Text that does not parse is reported and nothing is sent, leaving the panel open
+                // for another entry.
+                MessageBox.Text = Liberty.Properties.LocalStrings.The_feed_scaling;
+                return;
             }
-            // After the ×4 step, a limit of 40 equals 10 on the 250 ruler itself, the same as the
-            // 1000 ruler's limit.
-            if (Math.Abs(measurement) > 40.0)
+            // After the ×4 step, the limit of 10 keeps the encoder scaling within the same range
+            // the 1000 ruler allows.
+            if (Math.Abs(measurement) > 10.0)
             {
                 MessageBox.Text = Liberty.Properties.LocalStrings.The_feed_scaling;
                 ApplyButtonCommon();
@@ -122,7 +123,8 @@ namespace Liberty
             }
             catch (Exception)
             {
-                measurement = 0.0;
+                MessageBox.Text = Liberty.Properties.LocalStrings.The_feed_scaling;
+                return;
             }
 
             if (Math.Abs(measurement) > 10)
