@@ -1056,7 +1056,7 @@ namespace Liberty
                 if (!value.Equals(this._paperStatusText))
                 {
                     this._paperStatusText = value;
-                    this.NotifyPropertyChanged("paperStatusText");
+                    this.NotifyPropertyChanged("PaperStatusText");
                 }
             }
         }
@@ -1092,7 +1092,7 @@ namespace Liberty
                 if (!value.Equals(this._operationModeText))
                 {
                     this._operationModeText = value;
-                    this.NotifyPropertyChanged("operationModeText");
+                    this.NotifyPropertyChanged("OperationModeText");
                 }
             }
         }
@@ -1126,7 +1126,7 @@ namespace Liberty
                 if (!value.Equals(this._rollModeText))
                 {
                     this._rollModeText = value;
-                    this.NotifyPropertyChanged("rollModeText");
+                    this.NotifyPropertyChanged("RollModeText");
                     this.NotifyPropertyChanged("RollMode");
                 }
             }
@@ -1155,7 +1155,7 @@ namespace Liberty
                 if (!value.Equals(this._cutModeText))
                 {
                     this._cutModeText = value;
-                    this.NotifyPropertyChanged("cutModeText");
+                    this.NotifyPropertyChanged("CutModeText");
                     this.NotifyPropertyChanged("CutMode");
                 }
             }
