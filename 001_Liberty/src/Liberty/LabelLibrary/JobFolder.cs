@@ -242,8 +242,14 @@ namespace Liberty.LabelLibrary
                 case FolderType.WIN_SHARED_DIR:
                     IntPtr token_handle = new IntPtr(0);
                     WindowsImpersonationContext impersonating_client = doImpersonationStart(jf, ref token_handle);
-                    list=getJobListForURL(jf.URL, fromDate, toDate, fileNameFragment);
-                    doImpersonationEnd(ref token_handle, ref impersonating_client);
+                    try
+                    {
+                        list=getJobListForURL(jf.URL, fromDate, toDate, fileNameFragment);
+                    }
+                    finally
+                    {
+                        doImpersonationEnd(ref token_handle, ref impersonating_client);
+                    }
                 break;
             }
             if (list == null)
