@@ -165,7 +165,7 @@ namespace Liberty
                 if (firstLine.Contains(signature))
                 {
                     string fileVersion = firstLine.Substring(firstLine.Length - 4, 3);
-                    if (Convert.ToDouble(fileVersion) >= versionNum)
+                    if (Convert.ToDouble(fileVersion, System.Globalization.CultureInfo.InvariantCulture) >= versionNum)
                     {
                         return true;
                     }
