@@ -187,9 +187,14 @@ namespace Liberty
 
                     WindowsImpersonationContext impersonateContext = JobFolder.doImpersonationStart(folder, ref pExistingTokenHandle);
 
-                    File.Copy(folder.URL + "\\" + fileName, workingFileName, true);
-
-                    JobFolder.doImpersonationEnd(ref pExistingTokenHandle , ref impersonateContext );
+                    try
+                    {
+                        File.Copy(folder.URL + "\\" + fileName, workingFileName, true);
+                    }
+                    finally
+                    {
+                        JobFolder.doImpersonationEnd(ref pExistingTokenHandle , ref impersonateContext );
+                    }
 
                     workingPrintJob = new PrintJob(workingFileName);
                     workingPrintJob.libraryName = libraryName;
@@ -307,6 +312,8 @@ namespace Liberty
         public void UnSubscribe(string str)
         {
             Console.WriteLine("client unsubscribed, callback CB set to null");
+            PriceChangeEvent -= priceChangeHandler;
+            priceChangeHandler = null;
             CB = null;
         }
         /// <summary>
@@ -326,12 +333,33 @@ namespace Liberty
             //call the event
             PriceChangeEventHandler handlers = LibertyWCFHost.PriceChangeEventObject;
             if (handlers != null)
-                handlers(null, args);
+            {
+                foreach (PriceChangeEventHandler h in handlers.GetInvocationList())
+                {
+                    try
+                    {
+                        h(null, args);
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error("PriceChangeEvent handler failed, removing it: " + ex.Message);
+                        PriceChangeEvent -= h;
+                    }
+                }
+            }
             Console.WriteLine("PriceChangeEvent called");
 
             if (CB != null)
             {
-                CB.PagePrintedEvent( item);
+                try
+                {
+                    CB.PagePrintedEvent( item);
+                }
+                catch (Exception ex)
+                {
+                    log.Error("PagePrintedEvent callback failed, dropping it: " + ex.Message);
+                    CB = null;
+                }
             }
         }
         #endregion
