@@ -3601,10 +3601,9 @@ namespace Liberty
                                 if (ApplicatorOptions.isApplicatorEnabled)
                                     ApplicatorController.Instance.stopAutoUpdateProcess();
 
-                                // && binds tighter than ||, so only the continuous-mode test is
-                                // combined with isApplicatorEnabled. The signalled-mode test and
-                                // noNextPrint stand on their own.
-                                if (ApplicatorOptions.isApplicatorEnabled && ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.STOREandPRINTcont || (ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.STOREandPRINTsignaled || noNextPrint == true))
+                                // isApplicatorEnabled is combined with the continuous-mode
+                                // test, the signalled-mode test and noNextPrint alike.
+                                if (ApplicatorOptions.isApplicatorEnabled && (ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.STOREandPRINTcont || ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.STOREandPRINTsignaled || noNextPrint == true))
                                 {
                                     FirePrintStateEvent(PrintEventID.WentWaiting_for_applicator);
                                 }
@@ -4051,8 +4050,8 @@ namespace Liberty
                 bacgroundSenderThread.Start();
                 log.Info("Background Sender Thread Started....");
                 // Runs inside the Transfering action, so the job state machine's worker stays here
-                // until the first page chunk is written or printing is stopped. There is no
-                // timeout.
+                // until the first page chunk is written, the sender fails, or printing is stopped.
+                // There is no timeout.
                 WaitHandle.WaitAny(new WaitHandle[] { firstCopySent, PrintManagerSM.printingStopped });
 
             }
@@ -4247,6 +4246,7 @@ namespace Liberty
                     catch (System.IO.IOException ex)
                     {
                         // Data could not be sent to print engine
+                        PrintSteps.firstCopySent.Set();
                         if (total != fileSize)
                         {
                             // An I/O error before all bytes were sent cancels the engine job,
@@ -4272,6 +4272,7 @@ namespace Liberty
                     catch (Exception ex)
                     {
                         log.Error("ERROR during job transfer to engine. " + ex.ToString());
+                        PrintSteps.firstCopySent.Set();
                         PrintManagerSM.FirePrintStateEvent(PrintManagerSM.PrintEventID.WentError);
                     }
                 }
@@ -4289,6 +4290,7 @@ namespace Liberty
                 catch (Exception ex)
                 {
                     log.Error("Error in sendToEngine() ex: ", ex);
+                    PrintSteps.firstCopySent.Set();
                 }
                 if (retried)
                 {
