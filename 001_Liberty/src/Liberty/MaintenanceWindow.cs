@@ -282,6 +282,7 @@ namespace Liberty
                 {
                     // With the clamshell closed, the eject is deferred. The handler below ejects
                     // the station when the engine reports Clamshell_Open.
+                    MainController.EngineStatus.engineStateChangedEvent -= new MainController.EngineStatus.engineStateChanged(EngineStatusOnEngineStateChangedEvent);
                     MainController.EngineStatus.engineStateChangedEvent += new MainController.EngineStatus.engineStateChanged(EngineStatusOnEngineStateChangedEvent);
                     await MetroMessageBox.Show(MaintenanceWindow.Instance, Liberty.Properties.LocalStrings.Open_the_clamshell_and_the, "", MessageBoxButton.OK);
                 }
@@ -429,9 +430,9 @@ namespace Liberty
 
             try
             {
-                // keepOut is static, and this method is the only place that writes it, always to
-                // true. Once one finishing state has been handled, every later call on any
-                // instance does nothing here.
+                // keepOut is static; this method sets it to true and maintenanceStartingNew clears
+                // it. Once one finishing state has been handled, later calls on any instance do
+                // nothing here until a new run starts.
                 if (!keepOut) //Entry key pressed, let the method execute itself
                 {
                     if (engineState == MainController.EngineStatus.EngineStateID.Standby ||
@@ -592,7 +593,7 @@ namespace Liberty
         {
             if ((ConfigFileHandler.PWD_maintenanceFeatures != null) || (ConfigFileHandler.PWD_replacePH != null))
             {
-                bool passwordCorrect = await MetroPasswordBox.Show(this, Liberty.Properties.LocalStrings.Please_enter_password, Liberty.Properties.LocalStrings.Password, ConfigFileHandler.PWD_supervisor);
+                bool passwordCorrect = await MetroPasswordBox.Show(this, Liberty.Properties.LocalStrings.Please_enter_password, Liberty.Properties.LocalStrings.Password, ConfigFileHandler.PWD_replacePH, ConfigFileHandler.PWD_supervisor, ConfigFileHandler.PWD_maintenanceFeatures);
                 if (passwordCorrect == false)
                 {
                     return;
@@ -836,6 +837,7 @@ namespace Liberty
             maintenanceTimer.Change(timeout * 1000, Timeout.Infinite); // Time for the panel to be waiting maintenance to complete
             GUIInterface.Instance.enableMenuButtons(false);
             MessagePanel.Instance.showPanel(Liberty.Properties.LocalStrings.Maintenance_in_progress_please, null, null, -1);
+            keepOut = false;
             // Subscribed last, once the panel is shown, so a state change that arrives at once
             // finds a panel to hide.
             MainController.EngineStatus.engineStateChangedEvent += new MainController.EngineStatus.engineStateChanged(MaintenanceFinished);
