@@ -22,6 +22,7 @@ namespace Liberty
         private BackgroundWorker bgworker = null;
         private WaitHandle hideWindowTrigger = null;
 	    private int timeout = -1;
+	    private ManualResetEvent cancelWait = null;
 
 
         private static object synclock = new object();
@@ -45,19 +46,21 @@ namespace Liberty
                     return _isEnabled;
                 }
             }
-            // Acts only on a change of value; turning it off goes through hidePanel, which also
-            // clears shouldBeVisible and drops any pending trigger.
+            // Acts only on a change of value; turning it off hides the window but keeps
+            // shouldBeVisible and any pending trigger.
             set
             {
+                bool hideNow = false;
                 lock (synclock)
                 {
                     if (value != _isEnabled)
                     {
                         _isEnabled = value;
-                        if (!value)
-                            hidePanel();
+                        hideNow = !value;
                     }
                 }
+                if (hideNow)
+                    hide();
             }
         }
 
@@ -100,11 +103,14 @@ namespace Liberty
         {
             try 
             {
-                if (hideWindowTrigger != null)
+                WaitHandle trigger = hideWindowTrigger;
+                WaitHandle cancel = (WaitHandle)e.Argument;
+                if (trigger != null)
                 {
-                    hideWindowTrigger.WaitOne(0); // false the event if it's already true.
-                    // The result is ignored, so a timeout hides the panel just as a signal does.
-                    hideWindowTrigger.WaitOne(timeout); 
+                    trigger.WaitOne(0); // false the event if it's already true.
+                    // Only a cancel stops here, so a timeout hides the panel just as a signal does.
+                    if (WaitHandle.WaitAny(new WaitHandle[] { trigger, cancel }, timeout) == 1)
+                        return;
                     Instance.Dispatcher.Invoke(new Action(Instance.hidePanel));
                     GUIInterface.Instance.enableMenuButtons(true);
                 }
@@ -130,9 +136,16 @@ namespace Liberty
             {
                 hideWindowTrigger = hideTriggerEvent;
                 this.timeout = timeout;
-                // BackgroundWorker throws InvalidOperationException if the previous trigger wait
-                // is still running.
-                bgworker.RunWorkerAsync();
+                // A previous worker that is still running is cancelled and replaced.
+                if (bgworker.IsBusy)
+                {
+                    cancelWait.Set();
+                    bgworker = new BackgroundWorker();
+                    bgworker.WorkerSupportsCancellation = true;
+                    bgworker.DoWork += new DoWorkEventHandler(bgworker_DoWork);
+                }
+                cancelWait = new ManualResetEvent(false);
+                bgworker.RunWorkerAsync(cancelWait);
                 GUIInterface.Instance.enableMenuButtons(false);
             }
             show(InvokeFrom);
@@ -144,7 +157,9 @@ namespace Liberty
             if (bgworker.IsBusy)
             {
                 bgworker.CancelAsync();
+                cancelWait.Set();
                 hideWindowTrigger = null;
+                GUIInterface.Instance.enableMenuButtons(true);
             }
             hide();
         }
