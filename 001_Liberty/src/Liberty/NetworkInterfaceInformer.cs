@@ -162,22 +162,24 @@ namespace Liberty
                     Window1.instance.UIThreadSync(() => connectionToEngine = LocalStrings.Connection_to_engine);
                     connectionToEngineInterface.Name = connectionToEngine;
                     // The previous status is read before slot 0 is replaced, so a change can be
-                    // detected. The event is only set or reset when the status differs from the
-                    // last query.
-                    String oldConnectionToEngineStatus = GUIInterface.Instance.NetworkInterfaces[0].status;
+                    // detected. The events of the new and the previous entry are set or reset on
+                    // every query; only a change from the last query is logged.
+                    NetworkInterfaceInfo oldConnectionToEngineInterface = GUIInterface.Instance.NetworkInterfaces[0];
+                    String oldConnectionToEngineStatus = oldConnectionToEngineInterface.status;
                     GUIInterface.Instance.NetworkInterfaces[0] = connectionToEngineInterface;
-                    if (oldConnectionToEngineStatus != connectionToEngineInterface.status)
+                    if (connectionToEngineInterface.status.ToLower().Equals("up"))
                     {
-                        if (connectionToEngineInterface.status.ToLower().Equals("up"))
-                        {
-                            GUIInterface.Instance.NetworkInterfaces[0].StatusChangedEvent.Set();
+                        connectionToEngineInterface.StatusChangedEvent.Set();
+                        oldConnectionToEngineInterface.StatusChangedEvent.Set();
+                        if (oldConnectionToEngineStatus != connectionToEngineInterface.status)
                             ApplicationLogger.Debug("Engine LAN up");
-                        }
-                        else
-                        {
-                            GUIInterface.Instance.NetworkInterfaces[0].StatusChangedEvent.Reset();
+                    }
+                    else
+                    {
+                        connectionToEngineInterface.StatusChangedEvent.Reset();
+                        oldConnectionToEngineInterface.StatusChangedEvent.Reset();
+                        if (oldConnectionToEngineStatus != connectionToEngineInterface.status)
                             ApplicationLogger.Debug("Engine LAN down");
-                        }
                     }
                     // It is removed so it cannot also be picked for slot 1.
                     NetworkInterfaceInfoList.Remove(connectionToEngineInterface);
