@@ -20,6 +20,7 @@ namespace Liberty
         private Thread listenThread;
         private static NetworkPrintServer _instance;
         private EventHandler countDownHandler;
+        private TcpListener listener;
 
         public bool isAlive
         {
@@ -61,6 +62,11 @@ namespace Liberty
         public void StopNetworkPrintingThread()
         {
             NetworkPrintServer.shouldListen = false;
+            TcpListener current = listener;
+            if (current != null)
+            {
+                current.Stop();
+            }
             if (listenThread != null && listenThread.IsAlive)
             {
                 listenThread.Interrupt();
@@ -157,6 +163,7 @@ namespace Liberty
             catch (ThreadInterruptedException) { }
             #endregion
             TcpListener server = new TcpListener(IPAddress.Any, 9100);
+            listener = server;
             try
             {
                 server.Start();
@@ -206,7 +213,14 @@ namespace Liberty
             catch (Exception e)
             {
                 ApplicationLogger.Debug("Exception in listenthreadproc: " + e.ToString() + "\r\n" + e.StackTrace);
-                NotificationBar.Instance.AddError(LocalStrings.Network_Listener_Error, LocalStrings.Critical_error_in_Network_Listener, false);
+                if (NetworkPrintServer.shouldListen)
+                {
+                    NotificationBar.Instance.AddError(LocalStrings.Network_Listener_Error, LocalStrings.Critical_error_in_Network_Listener, false);
+                }
+            }
+            finally
+            {
+                server.Stop();
             }
             #endregion
             #endregion
@@ -537,6 +551,10 @@ namespace Liberty
                         }
                         fileout.Write(readBytes, 0, (int)readLength);
                         totalBytesRead += readLength;
+                        if (totalBytesRead >= endPos - startPos)
+                        {
+                            break;
+                        }
                     }
                     fileIn.Close();
                     // reset page parser...
