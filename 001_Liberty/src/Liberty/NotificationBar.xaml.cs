@@ -283,29 +283,30 @@ namespace Liberty
         }
      
         /// <summary>
-        /// A NO query response was clicked, remove the first element in the notificationqueue.
+        /// A NO query response was clicked, remove the displayed query from the notificationqueue.
         /// </summary>
         private void NoButton_Click(object sender, RoutedEventArgs e)
         {
-            // Acts on the first item in queue order, not necessarily the HeaderItem shown. First
-            // throws on an empty queue.
-            notificationQueue.First().QueryCallback(NotificationItem.QueryResult.NO);
+            // Acts on the HeaderItem shown, which is the query the user answered.
+            NotificationItem item = data.HeaderItem;
+            item.QueryCallback(NotificationItem.QueryResult.NO);
             // Checked again because the callback may have changed the queue.
             if (notificationQueue.Count > 0)
             {
-                notificationQueue.First().discard();
+                item.discard();
             }
         }
 
         /// <summary>
-        /// A YES query response was clicked, remove the first element in the notificationqueue.
+        /// A YES query response was clicked, remove the displayed query from the notificationqueue.
         /// </summary>
         private void YesButton_Click(object sender, RoutedEventArgs e)
         {
-            notificationQueue.First().QueryCallback(NotificationItem.QueryResult.YES);
+            NotificationItem item = data.HeaderItem;
+            item.QueryCallback(NotificationItem.QueryResult.YES);
             if (notificationQueue.Count > 0)
             {
-                notificationQueue.First().discard();
+                item.discard();
             }
         }
 
