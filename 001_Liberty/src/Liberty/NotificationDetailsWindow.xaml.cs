@@ -23,9 +23,10 @@ namespace Liberty
             NotificationList.ItemsSource = notifications;
             // Newest notifications first.
             NotificationList.Items.SortDescriptions.Add(new SortDescription("timestamp", ListSortDirection.Descending));
-            // The window stays subscribed to the bar's queue so the list is re-sorted on each
-            // change.
+            // The window stays subscribed to the bar's queue while it is open so the list is
+            // re-sorted on each change.
             notifications.CollectionChanged += new NotifyCollectionChangedEventHandler(notificationQueue_CollectionChanged);
+            Closed += (s, args) => notifications.CollectionChanged -= new NotifyCollectionChangedEventHandler(notificationQueue_CollectionChanged);
         }
         /// <summary>
         /// A CollectionChanged event from the notificationbar. Sort the notifications by time when they are added 
