@@ -286,6 +286,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Tof_number_format_Do_you_want,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
 
                         // Yes aborts the whole save before anything below is written. No keeps the
                         // previously stored integer for this field and carries on.
@@ -309,6 +310,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Bof_number_format_Do_you_want,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
 
                         if (test == MessageBoxResult.Yes)
                         {
@@ -329,6 +331,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Cutter_number_format_Do_you,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
 
                         if (test == MessageBoxResult.Yes)
                         {
@@ -348,6 +351,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Left_offset_number_format_Do,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
 
                         if (test == MessageBoxResult.Yes)
                         {
@@ -394,6 +398,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Left_Offset_number,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
                         if (test == MessageBoxResult.Yes)
                             return;
                     }
@@ -418,6 +423,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Liner_Label_distance,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
                         if (test == MessageBoxResult.Yes)
                             return;
                     }
@@ -440,6 +446,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_batch_mode_timeout_Do_you_want,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
                         if (test == MessageBoxResult.Yes)
                             return;
                     }
@@ -481,6 +488,7 @@ namespace Liberty
                     {
                         MessageBoxResult test = MetroMessageBox.ShowSync(PaperHandlingWindow.Instance, Properties.LocalStrings.Invalid_Cut_Number_format_Do,
                             Properties.LocalStrings.Invalid_number_format, MessageBoxButton.YesNo);
+                        if (test == MessageBoxResult.Yes) MessagePanel.Instance.hidePanel();
                         
                         if (test == MessageBoxResult.Yes)
                             return;
@@ -645,7 +653,7 @@ namespace Liberty
              
    
                  // Handle the control from the UI thread.             
-                 Window1.instance.UIThreadSync(() =>
+                 Window1.instance.UIThread(() =>
                 {
                     // Re-enable the opModePanel.
                     OpmodePanel.IsEnabled = true; 
@@ -680,7 +688,7 @@ namespace Liberty
                // Set the unwind to NoCut...
                PaperManager.setCutMode(PaperManager.CutModes.NoCut, 0);                             
                PaperManager.getPaperManagerSM().Fire(PaperManager.PaperEventID.WentR2R);              
-               Window1.instance.UIThreadSync(() =>
+               Window1.instance.UIThread(() =>
                 {
                     OpmodePanel.IsEnabled = true;
                 });                
@@ -1054,7 +1062,7 @@ namespace Liberty
                     ObservableCollection<ListBoxEntry> boundCollection = (ObservableCollection<ListBoxEntry>)profilesList.ItemsSource;
                     // The entry is removed from the bound list only after the database delete
                     // succeeds, so the list keeps matching the table.
-                    boundCollection.RemoveAt(profilesList.SelectedIndex);
+                    boundCollection.Remove((ListBoxEntry)profilesList.SelectedItems[0]);
                 }
                 else
                 {
