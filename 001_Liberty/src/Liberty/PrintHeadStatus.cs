@@ -54,11 +54,14 @@ namespace Liberty
             // method returns with no sign of whether the state was reached.
             log.Debug("Waiting for PH state " + _desiredState + " Current state: " + state);
             // Only one desired state is held, and a later caller replaces it.
-            desiredState = _desiredState;
-            // If the head is already in the desired state, the method returns at once.
-            if (desiredState != state)
+            lock (lockobj)
             {
-                block = true;
+                desiredState = _desiredState;
+                // If the head is already in the desired state, the method returns at once.
+                if (desiredState != state)
+                {
+                    block = true;
+                }
             }
             while(block && timeout>0)
             {
