@@ -57,7 +57,7 @@ namespace Liberty
             // straight to shutdown.
             if (ConfigFileHandler.PWD_shutdownLiberty != null) {
                 bool success = await MetroPasswordBox.Show(Window1.instance, LocalStrings.Please_enter_password, LocalStrings.Password,
-                    new string[] { ConfigFileHandler.PWD_maintenanceMenu, ConfigFileHandler.PWD_supervisor });
+                    new string[] { ConfigFileHandler.PWD_shutdownLiberty, ConfigFileHandler.PWD_supervisor });
 
                 // A rejected or cancelled entry returns before the overlay is shown or any stop
                 // step runs.
