@@ -63,6 +63,7 @@ namespace Liberty
                     l.isEnlarged = true;
                 }
             }
+            l.UpdateLayout();
             double desiredHeight = 0;
             foreach (UIElement elem in l.Children)
             {
