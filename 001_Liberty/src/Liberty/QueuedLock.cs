@@ -29,7 +29,7 @@ namespace Liberty
             lock (_signal)
                 {
                 // the one at the front of the ThreadQueue gets out
-                while (Thread.CurrentThread != ThreadQueue.First())
+                while (!IsCurrentThreadAtHead())
                     {
                     // otherwise, passes the lock onto another thread (thus removing itself from Running state) 
                     // until it receives Pulse signal, in which case Re-Queues itself to the Running state 
@@ -42,6 +42,14 @@ namespace Liberty
                 }
         }
 
+
+        private static bool IsCurrentThreadAtHead()
+        {
+            lock (_Qlocker)
+                {
+                return Thread.CurrentThread == ThreadQueue.First();
+                }
+        }
 
         public static void Exit()
         {
