@@ -427,9 +427,15 @@ namespace Liberty
                 SecurityProtocolType previousProtocol = System.Net.ServicePointManager.SecurityProtocol;
                 if (m_smtpProtocol > 0) 
                     System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType)m_smtpProtocol;
-                client.Send(msg);
-                if (m_smtpProtocol > 0)
-                    System.Net.ServicePointManager.SecurityProtocol = previousProtocol;
+                try
+                {
+                    client.Send(msg);
+                }
+                finally
+                {
+                    if (m_smtpProtocol > 0)
+                        System.Net.ServicePointManager.SecurityProtocol = previousProtocol;
+                }
                 ApplicationLogger.Info("ReportSender - The Email successfully sent.");
                 Console.WriteLine("[ReportSender]: The Email successfully sent.");
                 return true;
