@@ -601,7 +601,7 @@ namespace Liberty
 
         private void StatisticsOkButton_OnClick(object sender, RoutedEventArgs e)
         {
-            string cartPriceCleared = System.Text.RegularExpressions.Regex.Replace(cartCostText.Text, @"[^0-9]", "");
+            string cartPriceCleared = System.Text.RegularExpressions.Regex.Replace(cartCostText.Text, @"[^0-9" + System.Text.RegularExpressions.Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) + "]", "");
             ApplicationLogger.Info("cartridge price raw value: " + ConfigFileHandler.cartridgePrice);
             try
             {
