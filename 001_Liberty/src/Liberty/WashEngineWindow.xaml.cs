@@ -15,7 +15,7 @@ namespace Liberty
     public partial class WashEngineWindow : MahApps.Metro.Controls.MetroWindow
     {
         static readonly ILog log = LogManager.GetLogger("Application");
-        static AutoResetEvent resume = new AutoResetEvent(false);
+        AutoResetEvent resume = new AutoResetEvent(false);
 
         public WashEngineWindow()
         {
