@@ -109,21 +109,18 @@ namespace Liberty
         public void process(PrintJob job, uint delay, int xoffset)
         {
             X_offset = xoffset;
-            rwLock.AcquireReaderLock(-1);
-            // If a job is already current, the reader lock is released before blocking on wEvent.
-            if (currentjob != null)
+            rwLock.AcquireWriterLock(-1);
+            // If a job is already current, the writer lock is released before blocking on wEvent
+            // and taken again afterwards; the check repeats until no job is current.
+            while (currentjob != null)
             {
-                rwLock.ReleaseReaderLock();
+                rwLock.ReleaseWriterLock();
                 wEvent.WaitOne();
+                rwLock.AcquireWriterLock(-1);
             }
             
-            // After the wait the reader lock is no longer held, so the writer lock is taken
-            // directly; otherwise the held reader lock is upgraded. A timeout of -1 waits
+            // The writer lock is held from the check to the assignment. A timeout of -1 waits
             // indefinitely.
-            if (rwLock.IsReaderLockHeld)
-                rwLock.UpgradeToWriterLock(-1);
-            else
-                rwLock.AcquireWriterLock(-1);
 
             currentjob = job;
             Delay = delay;
