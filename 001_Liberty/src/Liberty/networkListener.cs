@@ -50,21 +50,26 @@ namespace Liberty
                     }
                     fromApplicator = new StreamReader(netStream);
                     String line = null;
-                    do {
-                        line = fromApplicator.ReadLine();
-                        if (line != null) {
-                            log.Debug("data received: " + line);
-                            ApplicatorController.Instance.relayCommand(ApplicatorController.StringToCommand(line));
-                        }
-                    } while (line != null);
+                    try {
+                        do {
+                            line = fromApplicator.ReadLine();
+                            if (line != null) {
+                                log.Debug("data received: " + line);
+                                ApplicatorController.Instance.relayCommand(ApplicatorController.StringToCommand(line));
+                            }
+                        } while (line != null);
+                    } catch (IOException ex) {
+                        log.Error(ex);
+                        client.Close();
+                    }
                 }
             } catch (ThreadAbortException) {
                 log.Info("Applicator Network Listener was abored..");
-            } catch (SocketException) {
+            } catch (SocketException ex) {
                 if (!listen) {
                     log.Info("Applicator TCP listener shutting down...");
                 } else {
-                    throw;
+                    log.Error(ex);
                 }
             }catch(Exception ex) {
                 log.Error(ex);
