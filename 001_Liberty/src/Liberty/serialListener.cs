@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Text;
 
 namespace Liberty
 {
@@ -9,6 +10,7 @@ namespace Liberty
     {
         private SerialPort comPort;
         private List<string> _availablePorts;
+        private readonly StringBuilder _received = new StringBuilder();
 
         public List<string> GetAvailablePorts
         {
@@ -81,11 +83,26 @@ namespace Liberty
         void comPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             SerialPort sp = (SerialPort)sender;
-            // Each event passes whatever text is buffered at that moment as one command.
-            // ReadExisting does not wait for a line ending, so a command can arrive in pieces or
-            // several can arrive together.
+            // Received text is buffered until a line ending arrives, and each complete line is
+            // passed on as one command.
             String communication = sp.ReadExisting();
-            ApplicatorController.Instance.relayCommand(ApplicatorController.StringToCommand(communication));
+            string[] commands;
+            lock (_received)
+            {
+                _received.Append(communication);
+                string text = _received.ToString();
+                int end = text.LastIndexOfAny(new[] { '\r', '\n' });
+                if (end < 0)
+                {
+                    return;
+                }
+                _received.Remove(0, end + 1);
+                commands = text.Substring(0, end).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+            foreach (string command in commands)
+            {
+                ApplicatorController.Instance.relayCommand(ApplicatorController.StringToCommand(command));
+            }
         }
 
         public override bool StopListener()
