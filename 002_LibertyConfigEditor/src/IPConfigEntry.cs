@@ -30,25 +30,25 @@ namespace LibertyConfigEditor
         public byte Byte1
         {
             get { return bytes[0]; }
-            set { bytes[0] = value; Changed = (bytes[0] != originalBytes[0]); if (Changed) originalBytes[0] = bytes[0]; }
+            set { bytes[0] = value; if (bytes[0] != originalBytes[0]) { Changed = true; originalBytes[0] = bytes[0]; } }
         }
 
         public byte Byte2
         {
             get { return bytes[1]; }
-            set { bytes[1] = value; Changed = (bytes[1] != originalBytes[1]); if (Changed) originalBytes[1] = bytes[1]; }
+            set { bytes[1] = value; if (bytes[1] != originalBytes[1]) { Changed = true; originalBytes[1] = bytes[1]; } }
         }
 
         public byte Byte3
         {
             get { return bytes[2]; }
-            set { bytes[2] = value; Changed = (bytes[2] != originalBytes[2]); if (Changed) originalBytes[2] = bytes[2]; }
+            set { bytes[2] = value; if (bytes[2] != originalBytes[2]) { Changed = true; originalBytes[2] = bytes[2]; } }
         }
 
         public byte Byte4
         {
             get { return bytes[3]; }
-            set { bytes[3] = value; Changed = (bytes[3] != originalBytes[3]); if (Changed) originalBytes[3] = bytes[3]; }
+            set { bytes[3] = value; if (bytes[3] != originalBytes[3]) { Changed = true; originalBytes[3] = bytes[3]; } }
         }
 
         public override string ToString()
