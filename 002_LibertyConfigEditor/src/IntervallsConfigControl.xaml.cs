@@ -87,7 +87,7 @@ namespace LibertyConfigEditor
         }
 
         /// <summary>
-        /// Unlike Return, OK updates Value but leaves IntervallStr unchanged.
+        /// Like Return, OK updates Value and also stores the text in IntervallStr.
         /// </summary>
         private void ok_Click(object sender, RoutedEventArgs e)
         {
@@ -103,6 +103,7 @@ namespace LibertyConfigEditor
                 else
                 {
                     entry.Value = newEntry.Value;
+                    entry.IntervallStr = edit.Text;
                 }
             }
             catch (Exception)
