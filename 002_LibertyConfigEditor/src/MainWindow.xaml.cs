@@ -182,19 +182,10 @@ namespace LibertyConfigEditor
         /// </summary>
         private void CheckForDuplicatedEntries(ConfigEntry entry, bool afterCommenting = false)
         {
-            ConfigEntry ce;
+            string name = afterCommenting ? entry.Name.Substring(1) : entry.Name;
             foreach (ConfigGroup group in config.ConfigGroups)
             {
-                if (afterCommenting)
-                {
-                    ce = group.Entries.FirstOrDefault(e => e.Name == entry.Name.Substring(1));   
-                }
-                else
-                {
-                    ce = group.Entries.FirstOrDefault(e => e.Name == entry.Name);
-                }
-
-                if (ce != null)
+                foreach (ConfigEntry ce in group.Entries.Where(e => e.Name == name).ToList())
                 {
                     ce.IsCommented = true;
                 }
