@@ -120,6 +120,8 @@ public class ConfigEditorTests : IDisposable
         ((BoolConfigEntry)c.GetEntry("simulatorMode")).Value = false;
         ((IntConfigEntry)c.GetEntry("last")).Value = 8;
         ((IPConfigEntry)c.GetEntry("NS_IP_Address")).Byte4 = 20;
+        // Another byte's box pushing back the value it holds keeps the edit.
+        ((IPConfigEntry)c.GetEntry("NS_IP_Address")).Byte3 = 0;
         Assert.Equal(3, c.GetChangedList().Count);
         c = Reload(c);
         Assert.Equal("0 8 192.168.0.20", string.Join(" ", new[] { "simulatorMode", "last", "NS_IP_Address" }

@@ -200,4 +200,15 @@ public class PrintPathTests : IDisposable
         DataRow counters = Row("select InkC_P, InkC_M, InkC_O, InkM_O, InkY_O, InkK1_O, InkK2_P, InkK2_M, InkK2_O from tblCountersLastJob where Key = 2");
         Assert.Equal("11 12 13 23 33 43 51 52 53", string.Join(" ", counters.ItemArray));
     }
+
+    [Fact]
+    public void ApplicatorStatusIsReadFromTheEngineStatusWord()
+    {
+        // The applicator's STATUS (ApplicatorController.cs:664): 04800100 is the word wait4Online takes as online.
+        MethodInfo status = Lib.GetType("Liberty.ApplicatorStatus").GetMethod("GetStatusString");
+        answers["engine_status"] = "04800100";
+        Assert.Equal("STA=YNNNN\n", status.Invoke(null, null));
+        answers["engine_status"] = "04800C00";
+        Assert.Equal("STA=NNNNY\n", status.Invoke(null, null));
+    }
 }
