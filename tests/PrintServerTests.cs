@@ -44,7 +44,7 @@ public class PrintServerTests
 
     static byte[] Page(int copies, int colourMode = 0)
     {
-        return Rec(2, 3, Param(ZJ_ATTR.ZJA_Y_DPI, copies), Param(ZJ_ATTR.ZJA_X_DPI, 600), Param(ZJ_ATTR.ZJA_COLOR_MODE, colourMode, 1))
+        return Rec(2, 3, Param(ZJ_ATTR.ZJA_COPIES, copies), Param(ZJ_ATTR.ZJA_RESOLUTION_X, 600), Param(ZJ_ATTR.ZJA_COLOR_MODE, colourMode, 1))
             .Concat(Rec(3, 0)).ToArray();
     }
 

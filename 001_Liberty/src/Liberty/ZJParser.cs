@@ -318,15 +318,15 @@ namespace Liberty
 
                    // Declared outside the item loop, so a page without a colour-mode parameter
                    // keeps the value set by an earlier page.
-                   int bitsPerPixel = 0x0c;
+                   int printSpeed = 0x0c;
+                    uint resx = 0;
+                    uint resy = 0;
                     uint rasterx = 0;
                     uint rastery = 0;
-                    uint xoffs = 0;
-                    uint yoffs = 0;
-                    uint paramcount = 0;
+                    uint copies = 0;
 
-                    int x0 = 0;
-                    int y0 = 0;
+                    int offsetx = 0;
+                    int offsety = 0;
                     
 
                     uint itemsize;
@@ -350,10 +350,10 @@ namespace Liberty
                             if (firstStartPagePos == 0)      // 1st time occurrence of a page start
                                 firstStartPagePos = pos;
                                                             
-                            x0 = 0;
-                            y0 = 0;
+                            offsetx = 0;
+                            offsety = 0;
 
-                            xoffs = yoffs = paramcount = rastery = rasterx = 0;
+                            rasterx = rastery = copies = resy = resx = 0;
                             uint pcc = itemcount;
                             uint i_t = item;
                             switch (i_t)
@@ -404,39 +404,39 @@ namespace Liberty
                                 int i_p = paramID;
                                 switch (i_p)
                                 {
-                                    case (int)ZJ_ATTR.ZJA_X_DPI:
-                                        rasterx = (uint)value;
+                                    case (int)ZJ_ATTR.ZJA_RESOLUTION_X:
+                                        resx = (uint)value;
+                                        break;
+                                    case (int)ZJ_ATTR.ZJA_RESOLUTION_Y:
+                                        resy = (uint)value;
                                         break;
                                     case (int)ZJ_ATTR.ZJA_RASTER_X:
+                                        rasterx = (uint)value;
+                                        break;
+                                    case (int)ZJ_ATTR.ZJA_RASTER_Y:
                                         rastery = (uint)value;
                                         break;
-                                    case (int)ZJ_ATTR.ZJA_X_OFFSET:
-                                        xoffs = (uint)value;
+                                    case (int)ZJ_ATTR.ZJA_COPIES:
+                                        copies = (uint)value;
                                         break;
-                                    case (int)ZJ_ATTR.ZJA_Y_OFFSET:
-                                        yoffs = (uint)value;
-                                        break;
-                                    case (int)ZJ_ATTR.ZJA_Y_DPI:
-                                        paramcount = (uint)value;
-                                        break;
-                                    case (int)ZJ_ATTR.ZJA_BITSPERPIXEL:
-                                        x0 = (int)value;
+                                    case (int)ZJ_ATTR.ZJA_OFFSET_X:
+                                        offsetx = (int)value;
                                         break;
 
-                                    case (int)ZJ_ATTR.ZJA_CX_OFFSET_FIX:
-                                        y0 = (int)value;
+                                    case (int)ZJ_ATTR.ZJA_OFFSET_Y:
+                                        offsety = (int)value;
                                         break;
 
                                     case (int)ZJ_ATTR.ZJA_COLOR_MODE:
-                                        // A colour mode of -4 selects 6 bits per pixel; any other
+                                        // A colour mode of -4 selects print speed 6; any other
                                         // value selects 12.
                                         if ((int)value != -4)
                                         {
-                                            bitsPerPixel = 12; // 2 bytes per colour
+                                            printSpeed = 12;
                                         }
                                         else
                                         {
-                                            bitsPerPixel = 6;  // 1 byte per colour
+                                            printSpeed = 6;
                                         }
                                         break;
                                 }
@@ -507,8 +507,8 @@ namespace Liberty
                         {
                             lastEndPagePos = pos;            // to disable to set this variable as 2nd --> 3rd etc
                             
-                            // A paramcount of 0 is passed as 1.
-                            pages.Add(new PageDescriptor(rasterx, rastery, xoffs, yoffs, x0, y0, paramcount == 0 ? 1 : paramcount, bitsPerPixel));
+                            // Copies of 0 are passed as 1.
+                            pages.Add(new PageDescriptor(resx, resy, rasterx, rastery, offsetx, offsety, copies == 0 ? 1 : copies, printSpeed));
 
                         }
 
@@ -615,11 +615,11 @@ namespace Liberty
                 // 0xFFFFFFFF marks that no start-page item has been seen yet.
                 uint itempos = 0xFFFFFFFF;
                 uint beforepagepos = 0xFFFFFFFF;
+                uint resx = 0;
+                uint resy = 0;
                 uint rasterx = 0;
                 uint rastery = 0;
-                uint xoffs = 0;
-                uint yoffs = 0;
-                uint paramcount = 0;
+                uint copies = 0;
                 long parampos = 0;
                 offsetpos = 0;
 
@@ -646,7 +646,7 @@ namespace Liberty
                     {
                         // Reset per page, so a page without a given parameter gets 0 instead of
                         // the previous page's value.
-                        xoffs = yoffs = paramcount = rastery = rasterx = 0;
+                        rasterx = rastery = copies = resy = resx = 0;
                         parampos = 0;
                         offsetpos = 0;
                         uint pcc = itemcount;
@@ -689,25 +689,25 @@ namespace Liberty
                             int i_p = paramID;
                             switch (i_p)
                             {
-                                case (int)ZJ_ATTR.ZJA_X_DPI:
-                                    rasterx = (uint)value;
+                                case (int)ZJ_ATTR.ZJA_RESOLUTION_X:
+                                    resx = (uint)value;
+                                    break;
+                                case (int)ZJ_ATTR.ZJA_RESOLUTION_Y:
+                                    resy = (uint)value;
                                     break;
                                 case (int)ZJ_ATTR.ZJA_RASTER_X:
-                                    rastery = (uint)value;
+                                    rasterx = (uint)value;
                                     break;
-                                case (int)ZJ_ATTR.ZJA_X_OFFSET:
-                                    xoffs = (uint)value;
-                                    break;
-                                case (int)ZJ_ATTR.ZJA_BITSPERPIXEL:
+                                case (int)ZJ_ATTR.ZJA_OFFSET_X:
                                     // The 4-byte value just read starts 4 bytes back. getPage
                                     // overwrites exactly these bytes.
                                     offsetpos = s.BaseStream.Position - 4;
                                     break;
-                                case (int)ZJ_ATTR.ZJA_Y_OFFSET:
-                                    yoffs = (uint)value;
+                                case (int)ZJ_ATTR.ZJA_RASTER_Y:
+                                    rastery = (uint)value;
                                     break;
-                                case (int)ZJ_ATTR.ZJA_Y_DPI:
-                                    paramcount = (uint)value;
+                                case (int)ZJ_ATTR.ZJA_COPIES:
+                                    copies = (uint)value;
                                     parampos = s.BaseStream.Position - 4;
                                     break;
                             }
@@ -759,8 +759,8 @@ namespace Liberty
                                 throw new Exception("end of page without start of page at " + (pos - itemsize));
                             // This is the end of the slice: pos already points past the end-page
                             // item, so that item is included.
-                            uint pagestartpos = pos;
-                            pages.Add(getPage(itempos, pagestartpos, paramcount, rasterx, rastery, xoffs, yoffs, parampos));
+                            uint pageEndPos = pos;
+                            pages.Add(getPage(itempos, pageEndPos, copies, resx, resy, rasterx, rastery, parampos));
                             break;
                         case (uint)ZJ_TYPE.ZJT_START_DOC:
                             break;
