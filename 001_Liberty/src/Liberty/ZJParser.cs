@@ -345,7 +345,7 @@ namespace Liberty
                         swap(s.ReadUInt16());
                         big = s.ReadUInt16();
 
-                        if (item == 0x02)                    // this is a new page
+                        if (item == (uint)ZJ_TYPE.ZJT_START_PAGE)                    // this is a new page
                         {
                             if (firstStartPagePos == 0)      // 1st time occurrence of a page start
                                 firstStartPagePos = pos;
@@ -355,8 +355,7 @@ namespace Liberty
 
                             rasterx = rastery = copies = resy = resx = 0;
                             uint pcc = itemcount;
-                            uint i_t = item;
-                            switch (i_t)
+                            switch (item)
                             {
                                 case (uint)ZJ_ITEM.ZJI_ATTR_RESERVED:
                                 case (uint)ZJ_ITEM.ZJI_ATTR_CHECKSUM:
@@ -389,11 +388,11 @@ namespace Liberty
                                         value = swap(s.ReadUInt32());
                                         break;
                                     case (byte)ZJ_PARAM_TYPE.ZJPT_int32:
-                                        int test1 = s.ReadInt32();
+                                        int int32Value = s.ReadInt32();
                                         // The value is big-endian. Reversing it in place as an int
                                         // keeps a negative value's sign.
-                                        ZJParser.reverseBytes(&test1, 4);
-                                        value = test1;
+                                        ZJParser.reverseBytes(&int32Value, 4);
+                                        value = int32Value;
                                         break;
                                     case (byte)ZJ_PARAM_TYPE.ZJPT_float:
                                         break;
@@ -401,8 +400,7 @@ namespace Liberty
                                         break;
                                 }
 
-                                int i_p = paramID;
-                                switch (i_p)
+                                switch (paramID)
                                 {
                                     case (int)ZJ_ATTR.ZJA_RESOLUTION_X:
                                         resx = (uint)value;
@@ -442,7 +440,7 @@ namespace Liberty
                                 }
                             }
                         }
-                        if (item == 0x00)             // this marks the beginning of the job
+                        if (item == (uint)ZJ_TYPE.ZJT_START_DOC)             // this marks the beginning of the job
                         {
                             // starting point for merging - should be immediately after the job's start
                             startDocPos = pos;
@@ -503,7 +501,7 @@ namespace Liberty
                             throw new Exception("invalid item size " + itemsize + " at " + (pos - itemsize));
                         }
 
-                        if (item == 0x03)                    // this is an ending of a page
+                        if (item == (uint)ZJ_TYPE.ZJT_END_PAGE)                    // this is an ending of a page
                         {
                             lastEndPagePos = pos;            // to disable to set this variable as 2nd --> 3rd etc
                             
@@ -512,7 +510,7 @@ namespace Liberty
 
                         }
 
-                    } while (fs.Length > pos && (item != 0x01));
+                    } while (fs.Length > pos && (item != (uint)ZJ_TYPE.ZJT_END_DOC));
 
                     // The loop ended before end of file, either at an end-doc item or at a missing
                     // signature.
@@ -533,15 +531,15 @@ namespace Liberty
                             }
 
 
-                            if (!str.Equals(pjlString) && (item != 0x01))
+                            if (!str.Equals(pjlString) && (item != (uint)ZJ_TYPE.ZJT_END_DOC))
                             {
                                 log.Debug("Error parsing file (pjlString present): " + f.Name + " size: " + pos + '/' + fs.Length);
                                 pages.Insert(0, PageDescriptor.INVALID_STREAM);
                             }
                             // the document ends past its end-doc item, or where the pjl string begins
-                            ZJParser.endDocPos = item == 0x01 ? pos : pos - itemsize;
+                            ZJParser.endDocPos = item == (uint)ZJ_TYPE.ZJT_END_DOC ? pos : pos - itemsize;
                         }
-                        else if (item == 0x01)
+                        else if (item == (uint)ZJ_TYPE.ZJT_END_DOC)
                         {
                             // endDocPos is the position just past the end-doc item.
                             ZJParser.endDocPos = pos;
@@ -650,8 +648,7 @@ namespace Liberty
                         parampos = 0;
                         offsetpos = 0;
                         uint pcc = itemcount;
-                        uint i_t = item;
-                        switch (i_t)
+                        switch (item)
                         {                            
                             case (uint)ZJ_ITEM.ZJI_ATTR_RESERVED:
                             case (uint)ZJ_ITEM.ZJI_ATTR_CHECKSUM:
@@ -677,17 +674,16 @@ namespace Liberty
                                     value = swap(s.ReadUInt32());
                                     break;
                                 case (byte)ZJ_PARAM_TYPE.ZJPT_int32:
-                                    int xxx = s.ReadInt32();
-                                    reverseBytes(&xxx, 4);
-                                    value = xxx;
+                                    int int32Value = s.ReadInt32();
+                                    reverseBytes(&int32Value, 4);
+                                    value = int32Value;
                                     break;
                                 case (byte)ZJ_PARAM_TYPE.ZJPT_float:
                                     break;
                                 case (byte)ZJ_PARAM_TYPE.ZJPT_double:
                                     break;
                             }
-                            int i_p = paramID;
-                            switch (i_p)
+                            switch (paramID)
                             {
                                 case (int)ZJ_ATTR.ZJA_RESOLUTION_X:
                                     resx = (uint)value;
