@@ -404,7 +404,7 @@ namespace LibertyConfigEditor
             List<string> labelList = processParenthesisData(pdata);
             Dictionary<string, string> dict;
             List<string> valueList;
-            string[] valueStr;
+            string[] keyAndValue;
 
             foreach (string label in labelList)
             {
@@ -412,8 +412,8 @@ namespace LibertyConfigEditor
                 valueList = processParenthesisData(label);
                 foreach (string val in valueList)
                 {
-                    valueStr = val.Split(new char[] { ':' });
-                    dict.Add(valueStr[0], valueStr[1]);
+                    keyAndValue = val.Split(new char[] { ':' });
+                    dict.Add(keyAndValue[0], keyAndValue[1]);
                 }
                 dictList.Add(dict);
             }

@@ -1088,8 +1088,8 @@ namespace Liberty
                                                 (missing_or_replaced[4] ? colors[4] : " "));
 
 
-                                            bool[] ouot = decodeColorBitmask(value1);
-                                            bool[] ouot_low = decodeColorBitmask(value2); 
+                                            bool[] inkOut = decodeColorBitmask(value1);
+                                            bool[] inkLow = decodeColorBitmask(value2); 
                                             
                                             // Any out bit fires WentError and adds one error per
                                             // empty colour. With no out bits the event is handled
@@ -1103,7 +1103,7 @@ namespace Liberty
 
                                                 for (int kk=0; kk<5; kk++)
                                                 {
-                                                    if(ouot[kk])
+                                                    if(inkOut[kk])
                                                         NotificationBar.Instance.AddError(Properties.LocalStrings.Out_of_Ink, colors[kk]+Properties.LocalStrings.ink_tank_is_running_out_of_ink, true);
                                                 }
 
@@ -1118,24 +1118,24 @@ namespace Liberty
                                                 log.Debug("Ink tank replaced.");
                                                 MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentMaint, Properties.LocalStrings.Ink_tank_replaced1);
                                                 log.Debug("Out: " +
-                                                                    (ouot[0] ? colors[0] : " ") +
-                                                                    (ouot[1] ? colors[1] : " ") +
-                                                                    (ouot[2] ? colors[2] : " ") +
-                                                                    (ouot[3] ? colors[3] : " ") +
-                                                                    (ouot[4] ? colors[4] : " "));
+                                                                    (inkOut[0] ? colors[0] : " ") +
+                                                                    (inkOut[1] ? colors[1] : " ") +
+                                                                    (inkOut[2] ? colors[2] : " ") +
+                                                                    (inkOut[3] ? colors[3] : " ") +
+                                                                    (inkOut[4] ? colors[4] : " "));
 
                                                 log.Debug("Low: " +
-                                                                      (ouot_low[0] ? colors[0] : " ") +
-                                                                  (ouot_low[1] ? colors[1] : " ") +
-                                                                  (ouot_low[2] ? colors[2] : " ") +
-                                                                  (ouot_low[3] ? colors[3] : " ") +
-                                                                  (ouot_low[4] ? colors[4] : " "));
+                                                                      (inkLow[0] ? colors[0] : " ") +
+                                                                  (inkLow[1] ? colors[1] : " ") +
+                                                                  (inkLow[2] ? colors[2] : " ") +
+                                                                  (inkLow[3] ? colors[3] : " ") +
+                                                                  (inkLow[4] ? colors[4] : " "));
 
                                  
 
                                                 for (int kk = 0; kk < 5; kk++)
                                                 {
-                                                    if (ouot_low[kk])
+                                                    if (inkLow[kk])
                                                         NotificationBar.Instance.AddError(Properties.LocalStrings.Out_of_Ink, colors[kk] + Properties.LocalStrings.Inktank_is_running_low, true);
                                                 }
                                             }

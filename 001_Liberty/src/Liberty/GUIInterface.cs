@@ -496,10 +496,10 @@ namespace Liberty
                     inkLevelUpdated.Set();
 
                     // check state of SeekSensor
-                    bool runout = Liberty.CyvoFen.NSControllerOneThread.Instance.getPaperPath().IsPaperPresent();
+                    bool paperPresent = Liberty.CyvoFen.NSControllerOneThread.Instance.getPaperPath().IsPaperPresent();
 
                     // Added also check of paper status to this function to be sure label preview object has all the correct states
-                    if (runout)
+                    if (paperPresent)
                     {
                         // isPaperLoaded is a ManualResetEvent, so it stays signalled for every
                         // waiter until the next Reset.

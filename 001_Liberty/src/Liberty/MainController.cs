@@ -3227,22 +3227,22 @@ namespace Liberty
                                     jobTimer.Add(new StaticTimeout(6000));
                                 }
 
-                                uint cutDivisor = 0;
+                                uint cutTimeMs = 0;
                                 if (PaperManager.cutMode == PaperManager.CutModes.CutAfterN)
                                 {
                                     // cutNumber is kept at 1 or more by its setter, so this cannot
                                     // divide by zero. Example: cut after 3 adds 3000 / 3 = 1000 to
                                     // both dynamic values; cut after 1 adds 3000.
-                                    cutDivisor = 3000 / Convert.ToUInt32(PaperManager.cutNumber);
+                                    cutTimeMs = 3000 / Convert.ToUInt32(PaperManager.cutNumber);
                                 }
                                 // Total = (jobLength × labelHeight + 0.8) / PrintSpeed × 1000 +
-                                // cutDivisor. Per label = (labelHeight + 0.8) / PrintSpeed × 1000
-                                // + cutDivisor. Example: 10 labels, labelHeight 0.1, speed 0.2, no
+                                // cutTimeMs. Per label = (labelHeight + 0.8) / PrintSpeed × 1000
+                                // + cutTimeMs. Example: 10 labels, labelHeight 0.1, speed 0.2, no
                                 // cut give 9000 in total and 4500 per label. The 0.8 is added once
                                 // to the total, not once per label. Convert.ToUInt32 rounds, and
                                 // it throws OverflowException for a negative result.
-                                jobTimer.Add(new DynamicTimeout(Convert.ToUInt32((CurrentJob.jobLength * CurrentJob.labelHeight + 0.8) / CurrentJob.descriptor.PrintSpeed * 1000) + cutDivisor,
-                                    Convert.ToUInt32((CurrentJob.labelHeight + 0.8) / CurrentJob.descriptor.PrintSpeed * 1000) + cutDivisor));
+                                jobTimer.Add(new DynamicTimeout(Convert.ToUInt32((CurrentJob.jobLength * CurrentJob.labelHeight + 0.8) / CurrentJob.descriptor.PrintSpeed * 1000) + cutTimeMs,
+                                    Convert.ToUInt32((CurrentJob.labelHeight + 0.8) / CurrentJob.descriptor.PrintSpeed * 1000) + cutTimeMs));
                                 jobTimer.Add(new StaticTimeout(5000));
 
                                 jobTimer.Start();
@@ -3588,12 +3588,12 @@ namespace Liberty
                                 // next job.
                                 if (ApplicatorOptions.isApplicatorEnabled && ApplicatorOptions.Instance.printMode == ApplicatorOptions.PrintMode.STOREandPRINThybrid)
                                 {
-                                    int jobsPrintTest = 0;
+                                    int jobsInQueue = 0;
                                     lock (PrintQueue.Instance.locker)
                                     {
-                                        jobsPrintTest = PrintQueue.Instance.jobQueue.Count;
+                                        jobsInQueue = PrintQueue.Instance.jobQueue.Count;
                                     }
-                                    if (jobsPrintTest == 0)
+                                    if (jobsInQueue == 0)
                                     {
                                         noNextPrint = true;
                                     }
@@ -3761,14 +3761,14 @@ namespace Liberty
 
                 netStream = null;
 
-                bool return_ = false;
+                bool connected = false;
 
                 // 360 attempts, each a 1 s connect wait plus a 500 ms pause after a failure: about
                 // 9 minutes before giving up.
                 int retry = 360;
-                return_ = false;
+                connected = false;
                 // A stop request ends the retry loop as well.
-                while ((!return_) && (!PrintManagerSM.printingStopped.WaitOne(0)))
+                while ((!connected) && (!PrintManagerSM.printingStopped.WaitOne(0)))
                 {
                     if (retry <= 0)
                     {
@@ -3799,7 +3799,7 @@ namespace Liberty
                         if (netStream.CanWrite)
                         {
                             log.Debug("Connected to print engine...");
-                            return_ = true;
+                            connected = true;
                             // Holds back job sending from the applicator side until doJobEndTasks
                             // sets it again.
                             ApplicatorController.jobsCanBeSentToEngine.Reset();
@@ -3866,7 +3866,7 @@ namespace Liberty
 
                 try
                 {
-                    int paperSensorState = 0;
+                    int waitRounds = 0;
 
                     NSControllerOneThread.Instance.getConfigurationControl().setR2RTimeout(null);
 
@@ -3897,8 +3897,8 @@ namespace Liberty
                     do
                     {
                         Thread.Sleep(100);
-                        paperSensorState++;
-                        if (paperSensorState > 1000)
+                        waitRounds++;
+                        if (waitRounds > 1000)
                         {
                             log.Debug("Waiting for CanPrint signal in Preparing step for a minute, breaking loop");
                             break;
@@ -4393,7 +4393,7 @@ namespace Liberty
                 if ((CurrentJob.printJob != null && (CurrentJob.printJob.IsCancelled() || CurrentJob.lastPrintedLabelIndex == CurrentJob.jobLength)) || CurrentJob.isRestarted)
                 {
                     long inkDropCountUsedPerJob = 0;
-                    long roundedInkDropCount = 0;
+                    long inkDropCountPerLabel = 0;
                     long inkDropCountAfterJob = 0;
                     // Up to 20 immediate reads, with no pause (unlike the 50 ms steps at job
                     // start), until the counter is positive.
@@ -4415,11 +4415,11 @@ namespace Liberty
                     inkDropCountUsedPerJob = inkDropCountAfterJob - CurrentJob.inkDropCountBeforeJob;
                     if (CurrentJob.jobLength != 0 && CurrentJob.lastPrintedLabelIndex > 0 && inkDropCountAfterJob > 0)
                     {
-                        roundedInkDropCount = inkDropCountUsedPerJob / CurrentJob.lastPrintedLabelIndex;
+                        inkDropCountPerLabel = inkDropCountUsedPerJob / CurrentJob.lastPrintedLabelIndex;
                     }
                     else
                     {
-                        roundedInkDropCount = 0;
+                        inkDropCountPerLabel = 0;
                     }
 
                     // Patch for issue with ink counter power off when job RESTART in RESTARTING state
@@ -4428,8 +4428,8 @@ namespace Liberty
                     {
                         // Above 4,000,000 units only the per-label value is forced to 0; the
                         // per-job figure keeps its value in the log below.
-                        roundedInkDropCount = 0;
-                        ApplicationLogger.Error("Ink usage of job reverted to zero, as it's calulated ink usage was over the limit, usage[ml]: " + (roundedInkDropCount / 1000000).ToString());
+                        inkDropCountPerLabel = 0;
+                        ApplicationLogger.Error("Ink usage of job reverted to zero, as it's calulated ink usage was over the limit, usage[ml]: " + (inkDropCountPerLabel / 1000000).ToString());
                     }
 
                     // Order: save the job row, move the engine to Ready, release applicator
@@ -4444,7 +4444,7 @@ namespace Liberty
                     Window1.instance.saveStatisticalDataToDBCore(inkStatus);
                     SQLiteLogHandler.FlushDBQ();
                     log.Info("Printer State: READY");
-                    log.Info("JOB END: Ink usage [job]/[label]: " + inkDropCountUsedPerJob + "/" + roundedInkDropCount);
+                    log.Info("JOB END: Ink usage [job]/[label]: " + inkDropCountUsedPerJob + "/" + inkDropCountPerLabel);
                 }
                 else
                 {

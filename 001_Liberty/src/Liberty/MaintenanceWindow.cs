@@ -132,11 +132,11 @@ namespace Liberty
         {
             try
             {
-                bool engineStatsol = NSControllerOneThread.Instance.getMaintenanceControl().isSSpresent();
+                bool isServiceStationPresent = NSControllerOneThread.Instance.getMaintenanceControl().isSSpresent();
                 Window1.instance.UIThread((Action)(() =>
                 {
                     // A present service station can be ejected; otherwise only homing is offered.
-                    if (engineStatsol == true)
+                    if (isServiceStationPresent == true)
                     {
                         ejectServiceStationButton.Visibility = Visibility.Visible;
                         homeServiceStationButton.Visibility = Visibility.Hidden;

@@ -58,7 +58,7 @@ namespace Liberty
         // Config file settings are stored here to prevent continious read on the configfile.
         private bool origRoll2roll_mode;
         private bool origStitchMode;
-        private bool origDisableSOJcut;
+        private bool origEnableSOJcut;
         private bool origBatchModeEnabled;
 
         private int origCIS_DetectionMode;
@@ -497,7 +497,7 @@ namespace Liberty
                 }
 
                 // SOJ cut
-                if (origDisableSOJcut != (bool)checkbox_enableSOJcut.IsChecked)
+                if (origEnableSOJcut != (bool)checkbox_enableSOJcut.IsChecked)
                 {
                     if ((bool)checkbox_enableSOJcut.IsChecked == true)
                     {

@@ -750,14 +750,14 @@ namespace Liberty
                 // The unboxing cast succeeds only when the provider returns these columns as
                 // decimal. Any other boxed type throws InvalidCastException, and nothing in this
                 // method catches it.
-                decimal sumSums = (decimal)tmpRow.ItemArray[rowValue++];
+                decimal storedTotal = (decimal)tmpRow.ItemArray[rowValue++];
                 // Each column keeps the larger of the stored baseline and the new reading, so Key
                 // 2 never drops below Key 1. The delta computed from them is therefore never
                 // negative. Example: baseline 500 and reading 480 store 500, giving a delta of 0.
-                if (sumSums < (decimal)tmpSum)
+                if (storedTotal < (decimal)tmpSum)
                     data.Add("InkTotal_" + inkType, tmpSum.ToString());
                 else
-                    data.Add("InkTotal_" + inkType, sumSums.ToString());
+                    data.Add("InkTotal_" + inkType, storedTotal.ToString());
 
                 for (int colInkIndex = 0; colInkIndex < 5; colInkIndex++)
                 {
@@ -989,7 +989,7 @@ namespace Liberty
         {
             Dictionary<string, string> data = new Dictionary<string, string>();
             Int64 inkTotalInSum = 0;
-            Int64 oneInkOne = 0;
+            Int64 inkUsage = 0;
             string sqlWhereCond = "";
 
             Int64 PrintHeadKey = -1;
@@ -998,57 +998,57 @@ namespace Liberty
 
             data.Clear();
 
-            oneInkOne = GetOneInkUsage("InkC_P");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkC_P", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkM_P");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkM_P", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkY_P");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkY_P", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkK1_P");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkK1_P", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkK2_P");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkK2_P", oneInkOne.ToString());
+            inkUsage = GetOneInkUsage("InkC_P");
+            inkTotalInSum += inkUsage;
+            data.Add("InkC_P", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkM_P");
+            inkTotalInSum += inkUsage;
+            data.Add("InkM_P", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkY_P");
+            inkTotalInSum += inkUsage;
+            data.Add("InkY_P", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkK1_P");
+            inkTotalInSum += inkUsage;
+            data.Add("InkK1_P", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkK2_P");
+            inkTotalInSum += inkUsage;
+            data.Add("InkK2_P", inkUsage.ToString());
             data.Add("InkTotal_P", inkTotalInSum.ToString());
             //------
             inkTotalInSum = 0;
-            oneInkOne = GetOneInkUsage("InkC_M");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkC_M", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkM_M");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkM_M", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkY_M");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkY_M", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkK1_M");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkK1_M", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkK2_M");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkK2_M", oneInkOne.ToString());
+            inkUsage = GetOneInkUsage("InkC_M");
+            inkTotalInSum += inkUsage;
+            data.Add("InkC_M", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkM_M");
+            inkTotalInSum += inkUsage;
+            data.Add("InkM_M", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkY_M");
+            inkTotalInSum += inkUsage;
+            data.Add("InkY_M", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkK1_M");
+            inkTotalInSum += inkUsage;
+            data.Add("InkK1_M", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkK2_M");
+            inkTotalInSum += inkUsage;
+            data.Add("InkK2_M", inkUsage.ToString());
             data.Add("InkTotal_M", inkTotalInSum.ToString());
             //------
             inkTotalInSum = 0;
-            oneInkOne = GetOneInkUsage("InkC_O");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkC_O", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkM_O");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkM_O", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkY_O");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkY_O", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkK1_O");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkK1_O", oneInkOne.ToString());
-            oneInkOne = GetOneInkUsage("InkK2_O");
-            inkTotalInSum += oneInkOne;
-            data.Add("InkK2_O", oneInkOne.ToString());
+            inkUsage = GetOneInkUsage("InkC_O");
+            inkTotalInSum += inkUsage;
+            data.Add("InkC_O", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkM_O");
+            inkTotalInSum += inkUsage;
+            data.Add("InkM_O", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkY_O");
+            inkTotalInSum += inkUsage;
+            data.Add("InkY_O", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkK1_O");
+            inkTotalInSum += inkUsage;
+            data.Add("InkK1_O", inkUsage.ToString());
+            inkUsage = GetOneInkUsage("InkK2_O");
+            inkTotalInSum += inkUsage;
+            data.Add("InkK2_O", inkUsage.ToString());
             data.Add("InkTotal_O", inkTotalInSum.ToString());
             //
             sqlWhereCond = " JobStatus = 'S-E'";
@@ -1413,13 +1413,13 @@ namespace Liberty
         {
             string sqlStr;
             string retVal = "";
-            DateTime dt = new DateTime();
-            DateTime dt2 = new DateTime();
-            bool b = true;
-            bool c = true;
+            DateTime powerUpTime = new DateTime();
+            DateTime powerDownTime = new DateTime();
+            bool powerUpFound = true;
+            bool powerDownFound = true;
 
-            dt2 = System.DateTime.Now;
-            dt = System.DateTime.Now;
+            powerDownTime = System.DateTime.Now;
+            powerUpTime = System.DateTime.Now;
 
             // Check uptime
             sqlStr = " select TimeStamp"
@@ -1429,11 +1429,11 @@ namespace Liberty
 
             try
             {
-                dt = Convert.ToDateTime(db.ExecuteScalar(sqlStr));
+                powerUpTime = Convert.ToDateTime(db.ExecuteScalar(sqlStr));
             }
             catch
             {
-                b = false;
+                powerUpFound = false;
             }
 
             // Check uptime
@@ -1444,22 +1444,22 @@ namespace Liberty
 
             try
             {
-                dt2 = Convert.ToDateTime(db.ExecuteScalar(sqlStr));
+                powerDownTime = Convert.ToDateTime(db.ExecuteScalar(sqlStr));
             }
             catch
             {
-                c = false;
+                powerDownFound = false;
             }
 
             TimeSpan t;
 
-            if (b == false || c == false)
+            if (powerUpFound == false || powerDownFound == false)
             {
                 t = TimeSpan.Zero;
             }
             else
             {
-                t = dt.Subtract(dt2);
+                t = powerUpTime.Subtract(powerDownTime);
             }
             retVal = t.ToString();
 

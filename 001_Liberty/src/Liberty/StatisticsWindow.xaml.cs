@@ -25,7 +25,7 @@ namespace Liberty
 
         private static BackgroundWorker dataWorker = null;
 
-        private static BackgroundWorker dataWorker2 = null;
+        private static BackgroundWorker miscDataWorker = null;
 
         private int lastJobID = -1;
 
@@ -99,10 +99,10 @@ namespace Liberty
             PrinterData = new ObservableCollectionEx<StatisticsDataPairs>(new System.Collections.ObjectModel.ObservableCollection<StatisticsDataPairs>());
 
             // Reseller and version details load on their own worker, independent of the counters.
-            dataWorker2 = new BackgroundWorker();
-            dataWorker2.DoWork += delegate { fillMiscData(); };
-            dataWorker2.WorkerSupportsCancellation = true;
-            dataWorker2.RunWorkerAsync();
+            miscDataWorker = new BackgroundWorker();
+            miscDataWorker.DoWork += delegate { fillMiscData(); };
+            miscDataWorker.WorkerSupportsCancellation = true;
+            miscDataWorker.RunWorkerAsync();
 
             // The worker fields are static, so a worker left by an earlier window is asked to
             // cancel before it is replaced.
@@ -666,9 +666,9 @@ namespace Liberty
             {
                 dataWorker.CancelAsync();
             }
-            if (dataWorker2 != null && dataWorker2.IsBusy)
+            if (miscDataWorker != null && miscDataWorker.IsBusy)
             {
-                dataWorker2.CancelAsync();
+                miscDataWorker.CancelAsync();
             }
             this.Close();
             // Cleared after Close, so the next Instance access builds a fresh window, which reruns

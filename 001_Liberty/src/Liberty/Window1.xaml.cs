@@ -279,12 +279,12 @@ namespace Liberty
                     {
                         filepath = filepath.Substring(0, filepath.Length - 4) + ".png";
                     }
-                    FileInfo labelLanguageFile = new FileInfo(filepath);
-                    if (!labelLanguageFile.Exists)
+                    FileInfo previewImageFile = new FileInfo(filepath);
+                    if (!previewImageFile.Exists)
                     {
                         filepath = filepath.Substring(0, filepath.Length - 4) + ".jpg";
-                        labelLanguageFile = new FileInfo(filepath);
-                        if (!labelLanguageFile.Exists)
+                        previewImageFile = new FileInfo(filepath);
+                        if (!previewImageFile.Exists)
                             return;
                     }
                     BitmapImage bmImage = new BitmapImage();
@@ -443,7 +443,7 @@ namespace Liberty
 
         private async void pausePrintingButton_Click(object sender, RoutedEventArgs e)
         {
-            Exception paussin = null;
+            Exception pauseError = null;
             try
             {
                 if (MainController.PrintManagerSM.getCurrentState() == MainController.PrintManagerSM.PrintStateID.Printing)
@@ -521,12 +521,12 @@ namespace Liberty
             catch (Exception err)
             {
                 Window1.log.Debug("Exception in pausePrintingButton_click, ex: ", err);
-                paussin = err;
+                pauseError = err;
             }
 
-            if (paussin != null)
+            if (pauseError != null)
             {
-                await MetroMessageBox.Show(Window1.instance, paussin.ToString(), "", MessageBoxButton.OK);
+                await MetroMessageBox.Show(Window1.instance, pauseError.ToString(), "", MessageBoxButton.OK);
             }
         }
 
@@ -575,7 +575,7 @@ namespace Liberty
 
         private async void restartPrintingButton_Click(object sender, RoutedEventArgs e)
         {
-            Exception restin = null;
+            Exception restartError = null;
             try
             {
 
@@ -585,12 +585,12 @@ namespace Liberty
             catch (Exception err)
             {
                 Window1.log.Debug("Exception in restartPrintingButton_click", err);
-                restin = err;
+                restartError = err;
             }
 
-            if (restin != null)
+            if (restartError != null)
             {
-                await MetroMessageBox.Show(Window1.instance, restin.ToString(), "", MessageBoxButton.OK);
+                await MetroMessageBox.Show(Window1.instance, restartError.ToString(), "", MessageBoxButton.OK);
             }
         }
 

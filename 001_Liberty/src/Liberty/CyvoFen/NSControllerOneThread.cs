@@ -1719,26 +1719,26 @@ namespace Liberty.CyvoFen
             }
 
             [Obsolete]
-            internal string getInkTankSerialNumber(string p)
+            internal string getInkTankSerialNumber(string colorCode)
             {
                 string color = string.Empty;
-                if (p.Equals("C"))
+                if (colorCode.Equals("C"))
                 {
                     color = "Cyan";
                 }
-                else if (p.Equals("M"))
+                else if (colorCode.Equals("M"))
                 {
                     color = "Magenta";
                 }
-                else if (p.Equals("Y"))
+                else if (colorCode.Equals("Y"))
                 {
                     color = "Yellow";
                 }
-                else if (p.Equals("K1"))
+                else if (colorCode.Equals("K1"))
                 {
                     color = "Black1";
                 }
-                else if (p.Equals("K2"))
+                else if (colorCode.Equals("K2"))
                 {
                     color = "Black2";
                 } 
@@ -1934,29 +1934,29 @@ namespace Liberty.CyvoFen
             /// </summary>
             internal void LabelMode(string gapMode, int cutMode)
             {
-                string command = LABEL_GAP;
+                string value = LABEL_GAP;
 
                 if (gapMode.Equals(TICK_MARK))
                 {
-                    command = TICK_MARK;
+                    value = TICK_MARK;
                 }
-                controller.sendCommand("nvm_getset pp_tof " + command, priority: 5);
+                controller.sendCommand("nvm_getset pp_tof " + value, priority: 5);
                 System.Threading.Thread.Sleep(300);
                 if (!(cutMode < -1))
                 {
                     if (cutMode == -1)
                     {
-                        command = END_OF_JOB_CUT;
+                        value = END_OF_JOB_CUT;
                     }
                     if (cutMode == 0)
                     {
-                        command = NO_CUT;
+                        value = NO_CUT;
                     }
                     else
                     {
-                        command = Convert.ToString(cutMode);
+                        value = Convert.ToString(cutMode);
                     }
-                    controller.sendCommand("nvm_getset pages_per_cut " + command, priority: 5);
+                    controller.sendCommand("nvm_getset pages_per_cut " + value, priority: 5);
                 }
             }
 
