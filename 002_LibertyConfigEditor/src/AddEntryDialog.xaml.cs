@@ -49,8 +49,7 @@ namespace LibertyConfigEditor
                         System.Net.IPAddress.TryParse("0.0.0.0", out ip);
                         return new IPConfigEntry(name.Text, ip);
                 }
-                ConfigEntry e = null;
-                return e;
+                return null;
             }
         }
 

@@ -136,16 +136,14 @@ namespace LibertyConfigEditor
             {
                 throw new FormatException();
             }
-            bool boolValue = (value == "1") ? true : false;
+            bool boolValue = value == "1";
 
             return new BoolConfigEntry(name, boolValue);
         }
 
         public static StringConfigEntry CreateStringConfigEntry(string name, string value)
         {
-            string stringValue = value;
-
-            return new StringConfigEntry(name, stringValue);
+            return new StringConfigEntry(name, value);
         }
 
         /// <summary>

@@ -75,8 +75,7 @@ namespace LibertyConfigEditor
             IEnumerable<ConfigEntry> alikeCgEntries = entries.Where(ce => ce.Name.Equals(_name));
             try
             {
-                ConfigEntry cgEntry = (alikeCgEntries.ElementAt(0));
-                return cgEntry;
+                return alikeCgEntries.ElementAt(0);
             }
             catch (Exception)
             {

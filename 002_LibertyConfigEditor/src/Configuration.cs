@@ -47,8 +47,7 @@ namespace LibertyConfigEditor
             IEnumerable<ConfigGroup> alikeGroups = groups.Where(cg => cg.Name.Equals(name));
             try
             {
-                ConfigGroup group = (alikeGroups.ElementAt(0));
-                return group;
+                return alikeGroups.ElementAt(0);
             }
             catch (Exception)
             {

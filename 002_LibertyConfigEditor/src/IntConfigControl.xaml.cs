@@ -39,7 +39,7 @@ namespace LibertyConfigEditor
         {
             try
             {
-                int x = Convert.ToInt32(e.Text);
+                Convert.ToInt32(e.Text);
             }
             catch (System.Exception ex)
             {

@@ -661,8 +661,7 @@ namespace Liberty {
                 case Command.STATUS:
                     log.Info(DateTime.Now + ": STATUS_REQUEST...");
                     // The reply follows the ACK on the same connection.
-                    string tmpAnswer = ApplicatorStatus.GetStatusString();
-                    pickConnection().sendData(tmpAnswer);
+                    pickConnection().sendData(ApplicatorStatus.GetStatusString());
                     break;
                 case Command.MEDIA_CUT:
                     pickConnection().sendData("MEDIA_CUT");

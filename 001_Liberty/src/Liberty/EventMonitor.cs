@@ -455,11 +455,11 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)0: value = "powerup";
+                                                    case 0: value = "powerup";
                                                         break;
-                                                    case (int)1: value = "powerup done";
+                                                    case 1: value = "powerup done";
                                                         break;
-                                                    case (int)2: value = "powerdown";
+                                                    case 2: value = "powerdown";
                                                         // Only powerdown reaches the engine state machine;
                                                         // powerup and powerup done only set the label.
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentPowerDown);
@@ -480,7 +480,7 @@ namespace Liberty
                                                 switch ((int)value0)
                                                 {
 
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         log.Info("JOB START");
 
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentPrinting, "JOB START");
@@ -497,7 +497,7 @@ namespace Liberty
                                                             }
                                          
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         Console.WriteLine("Job end event received");
                                                         // Each OEM job_done packet (type 0x71, code 1) fires
                                                         // WentReady itself and raises this counter. The next
@@ -524,12 +524,12 @@ namespace Liberty
                                                 switch ((int)value0)
                                                 {
 
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         log.Debug("Page Begin event recieved: Printing...");
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentPrinting, "Page begin");
 
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                       
                                                         // Each page end advances the printed-label index and
                                                         // the count of unsaved labels by one, before the
@@ -589,9 +589,9 @@ namespace Liberty
                                                 switch ((int)value0)
                                                 {
 
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
 
                                                 }
@@ -609,9 +609,9 @@ namespace Liberty
                                                 switch ((int)value0)
                                                 {
 
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
 
                                                 }
@@ -641,9 +641,9 @@ namespace Liberty
                                                 switch ((int)value0)
                                                 {
 
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -658,9 +658,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -676,9 +676,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -694,9 +694,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -712,9 +712,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -730,9 +730,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -748,9 +748,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -766,9 +766,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -785,9 +785,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -835,9 +835,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -853,9 +853,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -871,9 +871,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -889,9 +889,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -906,9 +906,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -923,9 +923,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentStandby);
                                                         break;
                                                 }
@@ -950,9 +950,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -966,17 +966,17 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)0: value = "move to home " + value;
+                                                    case 0: value = "move to home " + value;
                                                         break;
-                                                    case (int)1: value = "move to cap " + value;
+                                                    case 1: value = "move to cap " + value;
                                                         break;
-                                                    case (int)2: value = "move to print " + value;
+                                                    case 2: value = "move to print " + value;
                                                         break;
-                                                    case (int)3: value = "move to wipe " + value;
+                                                    case 3: value = "move to wipe " + value;
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentMaint);
 
                                                         break;
-                                                    case (int)4: value = "eject " + value;
+                                                    case 4: value = "eject " + value;
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.ClamshellOpened);
                                                         break;
                                                 }
@@ -994,9 +994,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -1013,9 +1013,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         break;
                                                 }
                                             }
@@ -1032,9 +1032,9 @@ namespace Liberty
                                             {
                                                 switch ((int)value0)
                                                 {
-                                                    case (int)1: value = "begin";
+                                                    case 1: value = "begin";
                                                         break;
-                                                    case (int)0: value = "end";
+                                                    case 0: value = "end";
                                                         // Only the end of a wiper spin leaves maintenance;
                                                         // its begin fires nothing.
                                                         MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentEndMaint);

@@ -486,11 +486,11 @@ namespace Liberty
                     }
 
                     // Percent values become 0..1 fractions, for example 72 becomes 0.72.
-                    Instance.CyanInkLevel = ((double)inkLevels["Cyan"]) / 100;
-                    Instance.MagentaInkLevel = ((double)inkLevels["Magenta"]) / 100;
-                    Instance.YellowInkLevel = ((double)inkLevels["Yellow"]) / 100;
-                    Instance.Black1InkLevel = ((double)inkLevels["Black1"]) / 100;
-                    Instance.Black2InkLevel = ((double)inkLevels["Black2"]) / 100;
+                    Instance.CyanInkLevel = inkLevels["Cyan"] / 100;
+                    Instance.MagentaInkLevel = inkLevels["Magenta"] / 100;
+                    Instance.YellowInkLevel = inkLevels["Yellow"] / 100;
+                    Instance.Black1InkLevel = inkLevels["Black1"] / 100;
+                    Instance.Black2InkLevel = inkLevels["Black2"] / 100;
 
                     // Notification for label preview to be runned
                     inkLevelUpdated.Set();

@@ -142,8 +142,7 @@ namespace Liberty
             PrintJob workingPrintJob = new PrintJob(workingFileName);
             workingPrintJob.SetStoredLabel(true);
             
-            Window1 n = Window1.instance;
-            n.controller.print(workingPrintJob);
+            Window1.instance.controller.print(workingPrintJob);
 
             return "Printjob queued: " + ConfigFileHandler.LabelDirectory + "\\" + str;
         }
@@ -212,8 +211,7 @@ namespace Liberty
 
             if (workingPrintJob != null)
             {
-                Window1 n = Window1.instance;
-                n.controller.print(workingPrintJob);
+                Window1.instance.controller.print(workingPrintJob);
 
                 return true;
             }

@@ -3937,8 +3937,7 @@ namespace Liberty
                         // as 0. Example: edge 203 with left_adjustment 5000 gives 203/4 = 50, + 20
                         // = 70, × 1000 = 70000, − 5000 = 65000.
                         mediaLeftOffset = mediaLeftOffset / 4 + 20;
-                        int left_adjustment = ConfigFileHandler.left_adjustment;
-                        mediaLeftOffset = mediaLeftOffset * 1000 - left_adjustment;
+                        mediaLeftOffset = mediaLeftOffset * 1000 - ConfigFileHandler.left_adjustment;
                         if (mediaLeftOffset >= 0)
                         {
 
@@ -3964,8 +3963,7 @@ namespace Liberty
                         // (−70000) is sent as 0.
                         mediaLeftOffset = MainController.CIS_Sensor.GetEdgePos(0);
                         mediaLeftOffset = mediaLeftOffset / 4 + 20;
-                        int left_adjustment = ConfigFileHandler.left_adjustment;
-                        mediaLeftOffset = mediaLeftOffset * 1000 - left_adjustment;
+                        mediaLeftOffset = mediaLeftOffset * 1000 - ConfigFileHandler.left_adjustment;
 
                         if ((mediaLeftOffset + PaperManager.MEDLinerDistance) >= 0)
                         {
@@ -3982,7 +3980,6 @@ namespace Liberty
                     else
                     {
                         // Off mode sends the manual MEDOffset unchanged, without clamping.
-                        int left_offset = PaperManager.MEDOffset;
                         log.Debug("setting manual override left offset value before job starts: " + PaperManager.MEDOffset);
                         NSControllerOneThread.Instance.getPaperPath().SetLeftOffset(PaperManager.MEDOffset);
 
@@ -4294,8 +4291,7 @@ namespace Liberty
                 }
                 if (retried)
                 {
-                    var awaitResult = MetroMessageBox.Show(Window1.instance, Liberty.Properties.LocalStrings.Sending_the_PrintJob_to_engine_is, "", MessageBoxButton.OK);
-                    await awaitResult;
+                    await MetroMessageBox.Show(Window1.instance, Liberty.Properties.LocalStrings.Sending_the_PrintJob_to_engine_is, "", MessageBoxButton.OK);
                 }
                 log.Info("BackgroundSender Thread finished");
             }

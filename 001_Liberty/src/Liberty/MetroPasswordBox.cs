@@ -19,9 +19,8 @@ namespace Liberty
             mySettings.AffirmativeButtonText = Properties.LocalStrings.Yes;
             mySettings.NegativeButtonText = Properties.LocalStrings.No;
 
-            bool result = await MahApps.Metro.Controls.Dialogs.DialogManager.ShowPasswordAsync(owner, Properties.LocalStrings.Please_enter_password, Properties.LocalStrings.Password, passwords,
+            return await MahApps.Metro.Controls.Dialogs.DialogManager.ShowPasswordAsync(owner, Properties.LocalStrings.Please_enter_password, Properties.LocalStrings.Password, passwords,
                 (PasswordBox pwdbox) => { TouchScreenKeyboard.SetTouchScreenKeyboard(pwdbox, true); }, mySettings);
-            return result;
 
         }
     }

@@ -99,7 +99,7 @@ namespace Liberty
 
                         // Speed is reported in bits per second and shown in Mbit/s, so 100000000
                         // becomes 100.
-                        tempInfo.speed = (Int64)adapter.Speed / 1000000;
+                        tempInfo.speed = adapter.Speed / 1000000;
                         String translatedName = "";
                         if (adapter.Name.ToLower().Contains(searchKeyWord2))
                         {

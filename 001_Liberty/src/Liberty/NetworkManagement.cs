@@ -121,8 +121,7 @@ namespace Liberty
         public bool enableDHCP()
         {
 
-            bool ret = invokeMethod("EnableDHCP", null, "Error enabling DHCP server");
-            return ret;
+            return invokeMethod("EnableDHCP", null, "Error enabling DHCP server");
         }
 
         /// <summary>

@@ -206,7 +206,7 @@ namespace Liberty
                 await MetroMessageBox.Show(Window1.instance, Properties.LocalStrings.Database_upgrade_failed_Liberty, Properties.LocalStrings.ERROR, System.Windows.MessageBoxButton.OK);
                 PrinterManager.closeController(true);
             }
-            else if (Convert.ToInt32(curDBVersion) > Convert.ToInt32(Window1.requiredDBVersion))
+            else if (curDBVersion > Window1.requiredDBVersion)
             {
                 MessagePanel.Instance.isEnabled = false;
                 var result = await MetroMessageBox.Show(Window1.instance, Properties.LocalStrings.The_database_version_is_newer, Properties.LocalStrings.ERROR, System.Windows.MessageBoxButton.OK);

@@ -415,12 +415,12 @@ namespace Liberty
             // GetPartKey gives -1 when no part of that name is recorded, so the condition then
             // selects only rows with key -1. printingSpeed is spliced unquoted and must be numeric
             // text.
-            whereCond = " PrintingSpeed = " + printingSpeed.ToString() + " AND " + "PrintEngineKey = " + PrintEngineKey.ToString();
+            whereCond = " PrintingSpeed = " + printingSpeed + " AND " + "PrintEngineKey = " + PrintEngineKey.ToString();
             db.IncrementUpdate("tblCountersByPrintEngine", data, whereCond);
 
             //Fill counters related to the current PrintHead
             PrintHeadKey = GetPartKey(KEY_PRINTHEAD);
-            whereCond = " PrintingSpeed = " + printingSpeed.ToString() + " AND " + "PrintHeadKey = " + PrintHeadKey.ToString();
+            whereCond = " PrintingSpeed = " + printingSpeed + " AND " + "PrintHeadKey = " + PrintHeadKey.ToString();
             db.IncrementUpdate("tblCountersByPrintHead", data, whereCond);
 
             //Increment overall counters
@@ -448,7 +448,7 @@ namespace Liberty
 
             // Fill counters related to the current Print Engine
             PrintEngineKey = GetPartKey(KEY_PRINTENGINE);
-            whereCond = " PrintingSpeed = " + p.printingSpeed.ToString() + " AND " + "PrintEngineKey = " + PrintEngineKey.ToString();
+            whereCond = " PrintingSpeed = " + p.printingSpeed + " AND " + "PrintEngineKey = " + PrintEngineKey.ToString();
             db.Update("tblCountersByPrintEngine", data, whereCond);
 
             //Update overall counters
@@ -1336,8 +1336,7 @@ namespace Liberty
         /// </summary>
         public static int RunNonQuery(string sql)
         {
-            int i = db.ExecuteNonQuery(sql);
-            return i;
+            return db.ExecuteNonQuery(sql);
         }
 
         /// <summary>

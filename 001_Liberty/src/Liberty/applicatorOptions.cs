@@ -29,7 +29,7 @@ namespace Liberty
         {
             get
             {
-                return (IEnumerable<CommProto>)Enum.GetValues(typeof(CommProto)).Cast<CommProto>();
+                return Enum.GetValues(typeof(CommProto)).Cast<CommProto>();
             }
         }
 
@@ -37,7 +37,7 @@ namespace Liberty
         {
             get
             {
-                return (IEnumerable<PrintMode>)Enum.GetValues(typeof(PrintMode)).Cast<PrintMode>();
+                return Enum.GetValues(typeof(PrintMode)).Cast<PrintMode>();
             }
         }
 

@@ -368,8 +368,7 @@ namespace Liberty.CyvoFen
 
             public string GetDebugReplay()
             {
-                string debug = NSController.readParameterValue("dbg_replay");
-                return debug;
+                return NSController.readParameterValue("dbg_replay");
             }
 
             internal void ResetTiltSensor()
