@@ -305,7 +305,7 @@ namespace Liberty
                         // 12 bytes followed by a read of 8 fills it.
                         while (i < size)
                         {
-                            int read = stream.Read(buffer, i, 20 - i);	// read each packet
+                            int read = stream.Read(buffer, i, size - i);	// read each packet
                             if (read == 0)
                             {
                                 // The engine closed the connection; the outer catch reconnects.

@@ -1,7 +1,7 @@
 using System.Threading;
 
 namespace Liberty{
-    //This class encapsulates an enum which represents the current state of the incoming job - i.e. receiving, parsing, error etc.  (added RECIEVING for SV-0000224)
+    //This class encapsulates an enum which represents the current state of the incoming job - i.e. receiving, parsing, error etc.
     //Using a mutex and a wait/signal system which allows other parts of the sytem to wait for a particular state
     public class IncomingJobState
     {

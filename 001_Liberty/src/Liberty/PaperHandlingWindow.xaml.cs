@@ -473,7 +473,7 @@ namespace Liberty
 
                 // The cut number is checked only when not (no cut with rewind) and either
                 // end-of-job cut, or cut-after-N without rewind.
-                if (!(radioButton_noCut.IsChecked == true && radioButton_useRewind.IsChecked == true) && // STD-2612
+                if (!(radioButton_noCut.IsChecked == true && radioButton_useRewind.IsChecked == true) &&
                     (radioButton_endOfJobCut.IsChecked == true ||
                     (radioButton_cut_N_Pages.IsChecked == true && radioButton_noRewind.IsChecked == true)))
                 {

@@ -240,7 +240,7 @@ namespace Liberty
                 // Windows versions with major number 5 (2000, XP, Server 2003) skip the 30-second
                 // scanner wait.
                 if (Environment.OSVersion.Version.Major != 5) {
-                    // Sleep for 30 secs, for the scanner to shutdown gracefully. Bug #1469.
+                    // Sleep for 30 secs, for the scanner to shutdown gracefully.
                     System.Threading.Thread.Sleep(30000);
                 }
 

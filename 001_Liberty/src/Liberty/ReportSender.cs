@@ -230,8 +230,8 @@ namespace Liberty
             long qStart = HelperUtils.DateTimeToUnixTimeStamp(from);
             long qEnd = HelperUtils.DateTimeToUnixTimeStamp(to);
             sb.AppendLine("Info");
-            sb.AppendLine("GUID" + ';' + "QUERY_START" + ';' + "QUERY_END" + ';' + "LIBERTY_VERSION" + ';' + "FEEDER_VERSION" + ';' + "OFFICE_NAME" + ';' + "PRINTER_NAME" + ';' + "ENGINE_SERIAL");
-            sb.AppendLine(Guid.ToString() + ';' + qStart + ';' + qEnd + ';' + ConfigFileHandler.libertyVersion + ';' + feederVer + ';' + ConfigFileHandler.customerName + ';' + ConfigFileHandler.PrinterName + ';' + ConfigFileHandler.serialNumber);
+            sb.AppendLine("GUID" + CSVDelimiter + "QUERY_START" + CSVDelimiter + "QUERY_END" + CSVDelimiter + "LIBERTY_VERSION" + CSVDelimiter + "FEEDER_VERSION" + CSVDelimiter + "OFFICE_NAME" + CSVDelimiter + "PRINTER_NAME" + CSVDelimiter + "ENGINE_SERIAL");
+            sb.AppendLine(Guid.ToString() + CSVDelimiter + qStart + CSVDelimiter + qEnd + CSVDelimiter + ConfigFileHandler.libertyVersion + CSVDelimiter + feederVer + CSVDelimiter + ConfigFileHandler.customerName + CSVDelimiter + ConfigFileHandler.PrinterName + CSVDelimiter + ConfigFileHandler.serialNumber);
             sb.AppendLine(REPORTSENDER_DATA_SEPARATOR_ROW);
             sb.Append(GetHeadsForInterval(qStart, qEnd));
             sb.Append(GetStatisticsForInterval(qStart, qEnd));

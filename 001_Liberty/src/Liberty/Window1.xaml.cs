@@ -503,7 +503,7 @@ namespace Liberty
                 {
                     if (!ConfigFileHandler.inSimulatorMode)
                     {
-		                NSControllerOneThread.Instance.sendCommand( "pp_tofbofqueue_reset", 2); //bug11367..mobiles were not resetting with commands and the QA requested this workaround 
+		                NSControllerOneThread.Instance.sendCommand( "pp_tofbofqueue_reset", 2); //mobiles were not resetting with commands and the QA requested this workaround 
                         NSControllerOneThread.Instance.GetPrintEngineController().ClearMechError();
                     }
 

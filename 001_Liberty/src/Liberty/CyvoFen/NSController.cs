@@ -334,13 +334,13 @@ namespace Liberty.CyvoFen
                     string cutValue = NO_CUT;
 
                     // Additional valid values
-                    if (cutMode == -1)
+                    if (cutMode == (int)PrintConfiguration.CutMode.END_OF_JOB)
                     {
                         cutValue = END_OF_JOB_CUT;
                     }
 
                     // Regular cut mode options.
-                    if (cutMode == 0)
+                    if (cutMode == (int)PrintConfiguration.CutMode.NONE)
                     {
                         cutValue = NO_CUT;
                     }

@@ -141,7 +141,7 @@ namespace Liberty.LabelLibrary
 
 
         // collects Windows identity plane and tokenHandle to be saved for the end of impersonalization
-        // look up to daLoggon DLL method requirements from msdn
+        // look up the LogonUser (advapi32.dll) requirements from msdn
         [DllImport("advapi32.dll", EntryPoint = "LogonUser", SetLastError = true,
                    CharSet = CharSet.Unicode)]
         public static extern bool LogonUser(String lpszUsername,
