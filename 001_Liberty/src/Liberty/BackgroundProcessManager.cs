@@ -460,11 +460,11 @@ namespace Liberty
         {
             double average = array.Average();
 
-            double avgSum = 0;
+            double sumOfSquares = 0;
             foreach (int d in array)
-                avgSum += Math.Pow(d - average, 2);
+                sumOfSquares += Math.Pow(d - average, 2);
 
-            return avgSum;
+            return sumOfSquares;
         }
 
         // Start printer information thread

@@ -354,7 +354,7 @@ namespace Liberty
                     // data[0] comes from bytes 8-11, and most handlers below use only this word.
                     event_data[0] = Convert.ToUInt64(((ulong)16777216) * Convert.ToUInt32(buffer[8]) + (65536) * Convert.ToUInt32(buffer[9]) + (256) * Convert.ToUInt32(buffer[10]) + Convert.ToUInt32(buffer[11]));
 
-                    string es; //engineStatus
+                    string engineStatus;
                     // Reset for each packet. Only the maintenance branch and the mechanical status
                     // log read name and value afterwards; elsewhere they only label the case.
                     string type = "";
@@ -416,14 +416,14 @@ namespace Liberty
                                             // The status and mech state passed to listeners come
                                             // from a fresh query of the engine controller, not
                                             // from the packet.
-                                            es = Liberty.CyvoFen.NSControllerOneThread.Instance.GetPrintEngineController().GetEngineStatus();
-                                            log.Debug("engine status: " + es.ToString());
+                                            engineStatus = Liberty.CyvoFen.NSControllerOneThread.Instance.GetPrintEngineController().GetEngineStatus();
+                                            log.Debug("engine status: " + engineStatus);
                                             String mechState = Liberty.CyvoFen.NSControllerOneThread.Instance.GetPrintEngineController().GetMechState();
                                     
                                             // A status containing ONLINE, in any letter case,
                                             // fires WentStandby even when a value above has just
                                             // fired an error or maintenance event.
-                                            if (es.ToUpper().Contains("ONLINE"))
+                                            if (engineStatus.ToUpper().Contains("ONLINE"))
                                             {
                                                 MainController.EngineStatus.StateMachine.FireEngineStateEvent(MainController.EngineStatus.EngineEventID.WentStandby);
                                             }
@@ -432,7 +432,7 @@ namespace Liberty
                                                 // An exception from a listener is logged and
                                                 // rethrown. The outer catch then closes the socket
                                                 // and reconnects after 5 s.
-                                                engineStateChangedEvent(es, mechState);
+                                                engineStateChangedEvent(engineStatus, mechState);
                                             }
                                             catch (Exception e)
                                             {

@@ -1523,14 +1523,14 @@ namespace Liberty
         /// AutoResetEvents, which releases a single waiter and then resets itself. A repeated
         /// report of the same state signals nothing.
         /// </summary>
-        void EngineStatus_engineReady(bool online)
+        void EngineStatus_engineReady(bool ready)
         {
             try
             {
-                if (isEngineReady != online)
+                if (isEngineReady != ready)
                 {
-                    this.isEngineReady = online;
-                    if (online)
+                    this.isEngineReady = ready;
+                    if (ready)
                         engineIsReady.Set();
                     else
                         engineIsNOTReady.Set();

@@ -183,10 +183,10 @@ namespace Liberty
                     return;
                 }
             }
-            ChangePrintHeadWindows transformWindow = new ChangePrintHeadWindows();
+            ChangePrintHeadWindows changePrintHeadWindow = new ChangePrintHeadWindows();
             // Hidden, not disposed, so the singleton survives while the modal dialog is open.
             this.Hide();
-            transformWindow.ShowDialog();
+            changePrintHeadWindow.ShowDialog();
         }
 
 

@@ -1652,29 +1652,29 @@ namespace Liberty
         /// Returns millimetres: " × 25.4, cm × 10, anything else (m) × 1000. Example: "1.27 m" →
         /// 1270.
         /// </summary>
-        public static double convertLengthBack(string area)
+        public static double convertLengthBack(string length)
         {
             try
             {
-                if (string.IsNullOrEmpty(area))
+                if (string.IsNullOrEmpty(length))
                 {
                     return 0;
                 }
-                area = area.Replace(',', '.');
-                if (area.Contains("\""))
+                length = length.Replace(',', '.');
+                if (length.Contains("\""))
                 {
-                    string[] temp = area.Split(' ');
+                    string[] temp = length.Split(' ');
                     return Convert.ToDouble(temp[0], CultureInfo.InvariantCulture) * 25.4;
                 }
-                if (area.Contains("cm"))
+                if (length.Contains("cm"))
                 {
-                    string[] temp = area.Split(' ');
+                    string[] temp = length.Split(' ');
                     return Convert.ToDouble(temp[0], CultureInfo.InvariantCulture) * 10;
 
                 }
                 else
                 {
-                    string[] temp = area.Split(' ');
+                    string[] temp = length.Split(' ');
                     return Convert.ToDouble(temp[0], CultureInfo.InvariantCulture) * 1000;
                 }
             }
