@@ -803,7 +803,7 @@ namespace Liberty
                 try {
                     return Convert.ToInt32(SQLiteLogHandler.GetParameter("CFH_CIS_DetectionMode"));
                 } catch (FormatException) {
-                    return DetectionModeValues.LABEL;
+                    return 1;
                 }
             }
 
