@@ -17,7 +17,7 @@ namespace Liberty
         public const string REPORTSENDER_DATA_SEPARATOR_ROW = "######~~~~~~------";
         #region Private constants
         private const string dtFmt = "s";
-        private const int smStep = 5000;
+        private const int retryDelayMs = 5000;
         private const string date_format = "yyyy/MM/dd h:mm";
         public const char CSVDelimiter = ';';
         public const string ConfigDefaultValueString = "NONE_SUPPfndjksu234e4";
@@ -204,7 +204,7 @@ namespace Liberty
                     catch (Exception ex)
                     {
                         ApplicationLogger.Error("[ReportSender]: start(1)", ex);
-                        Thread.Sleep(smStep);
+                        Thread.Sleep(retryDelayMs);
                     }
                 }
                 #endregion
@@ -222,7 +222,7 @@ namespace Liberty
             while (Guid == null)
             {
                 Console.WriteLine("ReportSender: Waiting for GUID...");
-                Thread.Sleep(smStep);
+                Thread.Sleep(retryDelayMs);
             }
             StringBuilder sb = new StringBuilder();
 

@@ -1369,10 +1369,6 @@ namespace Liberty
             }
             catch (Exception e)
             {
-                String errMsg;
-
-                errMsg = "The following error has occurred:\n\n";
-                errMsg = errMsg + e.Message.ToString() + "\n\n";
                 log.Error(e.ToString());
             }
 

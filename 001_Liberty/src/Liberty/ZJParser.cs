@@ -332,8 +332,7 @@ namespace Liberty
                     uint itemsize;
                     uint item;
                     uint itemcount;
-                    string magic;
-                    ushort big;
+                    ushort itemSignature;
 
                     do                              // here the actual job starts
                     {
@@ -343,7 +342,7 @@ namespace Liberty
                         item = swap(s.ReadUInt32());
                         itemcount = swap(s.ReadUInt32());
                         swap(s.ReadUInt16());
-                        big = s.ReadUInt16();
+                        itemSignature = s.ReadUInt16();
 
                         if (item == (uint)ZJ_TYPE.ZJT_START_PAGE)                    // this is a new page
                         {
@@ -486,8 +485,8 @@ namespace Liberty
 
 
                         str = "";
-                        str = str + ((char)(big & 0x00FF));
-                        str = str + (char)((big & 0xFF00) >> 8);
+                        str = str + ((char)(itemSignature & 0x00FF));
+                        str = str + (char)((itemSignature & 0xFF00) >> 8);
 
 
                         // The signature's low byte comes first; both bytes must be 'Z'.
@@ -625,14 +624,14 @@ namespace Liberty
                 uint itemsize;
                 uint item;
                 uint itemcount;
-                ushort big = 0;
+                ushort itemSignature = 0;
                 do
                 {
                     itemsize = swap(s.ReadUInt32());
                     item = swap(s.ReadUInt32());
                     itemcount = swap(s.ReadUInt32());
                     swap(s.ReadUInt16());
-                    big = s.ReadUInt16();
+                    itemSignature = s.ReadUInt16();
 
                     // Each item must fit in the rest of the file, so pos never passes fs.Length.
                     if (itemsize < 16 || itemsize > fs.Length - pos)
@@ -717,8 +716,8 @@ namespace Liberty
                     s.BaseStream.Seek(pos, SeekOrigin.Begin);
 
                     str = "";
-                    str = str + ((char)(big & 0x00FF));
-                    str = str + (char)((big & 0xFF00) >> 8);
+                    str = str + ((char)(itemSignature & 0x00FF));
+                    str = str + (char)((itemSignature & 0xFF00) >> 8);
 
                     switch (item)
                     {
