@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -86,7 +87,9 @@ namespace Liberty
                 GUIInterface.Instance.StartLanStateMonitor();
 
                 MessagePanel.Instance.showPanel(Properties.LocalStrings.Checking_Database, null, null, -1);
-                CheckDB();
+                // A database of another version closes the controller, so the start goes no further.
+                if (!CheckDB().Result)
+                    return;
 
                 //processing misc things
                 miscStuff();
@@ -192,7 +195,7 @@ namespace Liberty
             clearEETimer.Stop();
         }
 
-        private async void CheckDB()
+        private async Task<bool> CheckDB()
         {
             int curDBVersion;
 
@@ -214,7 +217,9 @@ namespace Liberty
                     PrinterManager.closeController(true);
             }
             log.Info("CheckDBVersion returned: " + curDBVersion);
+            return curDBVersion == Window1.requiredDBVersion;
         }
+
 
     }
 }
