@@ -112,7 +112,12 @@ public class ApplicatorAndLoggingTests
             Assert.Equal(AddJob(engineAtStart, 17), N(Q(engineRow, engine)));
             Assert.Equal(AddJob(headAtStart, null), N(Q(headRow, head)));
             Assert.Equal(AddJob(totalAtStart, 17), N(Q(Counters + "tblCountersTotal")));
+
+            // A report without a job status throws in the writer; the event queued after it is still written.
+            Flush(null, new InsertStatusReportRowParameters(Ink(b, 1), null, 12), new InsertEventParameters(SQLiteLogHandler.EVENTID.JOB_PRINTED, id));
+            Assert.Equal(id, Q("select EventDesc from tblEvent order by Key desc limit 1"));
         }
+
         finally
         {
             Thread writer = (Thread)threadField.GetValue(null);

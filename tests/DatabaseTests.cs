@@ -10,8 +10,9 @@ using Xunit;
 
 /// <summary>
 /// The database at start (PrinterInit.CheckDB, whose callers show WPF windows, so the chain starts at
-/// its call) and paper profiles (PaperHandlingWindow's save, list, Load and Delete handlers name WPF
-/// controls, so the test makes their database calls in their order).
+/// its call), paper profiles (PaperHandlingWindow's save, list, Load and Delete handlers name WPF
+/// controls, so the test makes their database calls in their order) and the statistics migration
+/// (StatisticsWindow's worker; the test reads old statistics text back as it does).
 /// </summary>
 public class DatabaseTests
 {
@@ -57,4 +58,13 @@ public class DatabaseTests
         Assert.True(SQLiteLogHandler.DeleteRow("tblPaperProfiles", "ID=" + profileId));
         Assert.Equal("0", TestEnvironment.Sql("select count(*) from tblPaperProfiles where Name = @0", name));
     }
+
+    [Fact]
+    public void OldStatisticsTextWithGroupSeparatorsIsReadBackInBaseUnits()
+    {
+        Assert.Equal(1234560000000, SQLiteLogHandler.convertInkBack("1,234.56 l"));
+        Assert.Equal(250000, SQLiteLogHandler.convertInkBack("0,25 ml"));
+        Assert.Equal(645200, SQLiteLogHandler.convertAreaBack("6.452 cm²"));
+    }
 }
+

@@ -1546,8 +1546,10 @@ namespace Liberty
                 value = value.Replace(',', '.');
                 string[] temp = value.Split(' ');
                 // Strips everything except digits and dots, so a sign or unit attached to the
-                // number is dropped.
+                // number is dropped. Only the last dot is the decimal point ("n2" always ends with
+                // two decimals); the ones before it were group separators.
                 temp[0] = Regex.Replace(temp[0], @"[^0-9.]", "");
+                temp[0] = Regex.Replace(temp[0], @"\.(?=.*\.)", "");
 
                 int factor = 0;
                 switch (temp[1].Trim()) {
@@ -1628,8 +1630,10 @@ namespace Liberty
                 }
                 else if (area.Contains("cm"))
                 {
+                    // cm² are written without decimals ("n0"), so each separator groups thousands.
                     string[] temp = area.Split(' ');
-                    return Convert.ToDouble(temp[0], CultureInfo.InvariantCulture) * 100;
+                    return Convert.ToDouble(temp[0].Replace(".", ""), CultureInfo.InvariantCulture) * 100;
+
 
                 }
                 else
@@ -2029,31 +2033,40 @@ namespace Liberty
                 // Items are matched by their full type name as a string, so renaming one of these
                 // parameter classes or moving it out of the Liberty namespace makes its items fall
                 // through every branch. An item of any other type is dequeued and dropped without
-                // being written.
-                if (DBItem.GetType().ToString().Equals("Liberty.InsertStatusReportRowParameters"))
+                // being written. An item that throws is logged and dropped, and the items queued
+                // after it are still written.
+
+                try
                 {
-                    p = (InsertStatusReportRowParameters)DBItem;
-                    InsertStatusReportRow(p);
+                    if (DBItem.GetType().ToString().Equals("Liberty.InsertStatusReportRowParameters"))
+                    {
+                        p = (InsertStatusReportRowParameters)DBItem;
+                        InsertStatusReportRow(p);
+                    }
+                    else if (DBItem.GetType().ToString().Equals("Liberty.InsertEventParameters"))
+                    {
+                        p3 = (InsertEventParameters)DBItem;
+                        InsertEvent(p3);
+                    }
+                    else if (DBItem.GetType().ToString().Equals("Liberty.CheckPartReplacementParameters"))
+                    {
+                        p4 = (CheckPartReplacementParameters)DBItem;
+                        CheckPartReplacement(p4);
+                    }
+                    else if (DBItem.GetType().ToString().Equals("Liberty.CheckInkReplacementParameters"))
+                    {
+                        p5 = (CheckInkReplacementParameters)DBItem;
+                        CheckInkReplacement(p5);
+                    }
+                    else if (DBItem.GetType().ToString().Equals("Liberty.UpdateOneCounterParameters"))
+                    {
+                        p6 = (UpdateOneCounterParameters)DBItem;
+                        UpdateOneCounter(p6);
+                    }
                 }
-                else if (DBItem.GetType().ToString().Equals("Liberty.InsertEventParameters"))
+                catch (Exception ex)
                 {
-                    p3 = (InsertEventParameters)DBItem;
-                    InsertEvent(p3);
-                }
-                else if (DBItem.GetType().ToString().Equals("Liberty.CheckPartReplacementParameters"))
-                {
-                    p4 = (CheckPartReplacementParameters)DBItem;
-                    CheckPartReplacement(p4);
-                }
-                else if (DBItem.GetType().ToString().Equals("Liberty.CheckInkReplacementParameters"))
-                {
-                    p5 = (CheckInkReplacementParameters)DBItem;
-                    CheckInkReplacement(p5);
-                }
-                else if (DBItem.GetType().ToString().Equals("Liberty.UpdateOneCounterParameters"))
-                {
-                    p6 = (UpdateOneCounterParameters)DBItem;
-                    UpdateOneCounter(p6);
+                    log.Error("Error while writing a queued item to the database, ex: " + ex.ToString());
                 }
             }
             
