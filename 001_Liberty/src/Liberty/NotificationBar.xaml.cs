@@ -195,9 +195,14 @@ namespace Liberty
                 }
             };
 
-            // The description must not match a queued item, because Add would drop this one, its
+            // Queued even when a queued item has the same description: Add would drop it, its
             // callback would never run, and the wait below would not end.
-            this.Add(item);
+            lock (syncLock)
+            {
+                notificationQueue.Add(item);
+                notificationHashes.Add(item.getHash());
+            }
+
 
             // Blocks the calling thread until answered; the Yes/No clicks that answer it run on
             // the UI thread, so this must be called from another thread.
