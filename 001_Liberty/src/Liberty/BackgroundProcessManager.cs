@@ -351,9 +351,11 @@ namespace Liberty
                                 {
                                     ar.Add(offset[i]);
                                 }
+                                ar.Sort();
 
-                                // With 21 slots, middle_index is 21 / 2 = 10, so the value stored
-                                // in ring slot 10 is the one used.
+                                // With 21 slots, middle_index is 21 / 2 = 10, so the median of the
+                                // 21 samples is the one used.
+
                                 int middle_index = offset.Length / 2;
                                 int middle_value = (int)ar[middle_index];
 
