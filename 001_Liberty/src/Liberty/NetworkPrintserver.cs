@@ -572,7 +572,14 @@ namespace Liberty
             {
                 log.Debug("Error while creating Batch job, Ex: ", e1);
                 IncomingJobState.setState(IncomingJobState.JobStates.ERROR);
+                // The partial batch is not printed, and the received files stay in the job folder,
+                // where job recovery finds them.
+                fileout.Close();
+                System.IO.File.Delete(fileName);
+                fileName = null;
+                batchFileNames.Clear();
             }
+
             finally
             {
                 fileout.Close();
