@@ -77,10 +77,18 @@ public class ConfigEditorTests : IDisposable
     }
 
     [Fact]
-    public void DuplicateActiveNameStopsReadingButCommentedOneIsKept()
+    public void DuplicateActiveNameFailsTheReadButCommentedOneIsKept()
     {
-        Configuration c = Read("[A]\nx=1\n#x=3\n[B]\nx=2\ny=5\n");
-        Assert.Equal("A:Bool x=1,Int #x=3", Dump(c));
+        Assert.Equal("A:Bool x=1,Int #x=3|B:Int y=5", Dump(Read("[A]\nx=1\n#x=3\n[B]\ny=5\n")));
+        // No part of the file is returned, so the editor has nothing to save over it.
+        Assert.Throws<ArgumentException>(() => Read("[A]\nx=1\n#x=3\n[B]\nx=2\ny=5\n"));
+    }
+
+    [Fact]
+    public void ValuesThatOnlyLookLikeAListAnAddressOrAnIntStayText()
+    {
+        Configuration c = Reload(Read("[A]\nhosts=10.0.0.1, 10.0.0.2\nratio=0.5\nserial=12345678901\nlast=1"));
+        Assert.Equal("A:String hosts=10.0.0.1, 10.0.0.2,String ratio=0.5,String serial=12345678901,Bool last=1", Dump(c));
     }
 
     [Fact]
@@ -171,8 +179,12 @@ public class ConfigEditorTests : IDisposable
     [Fact]
     public void IntervalsAreOrderedByMaxAndSelectDefaultsToMax()
     {
-        IntervallsConfigEntry e = ConfigFileHandler.CreateIntervallsConfigEntry("i", "((max:9))((max:5)(select:2))");
-        Assert.Equal("0-5-2 6-9-9", string.Join(" ", e.Value.Select(v => v.First + "-" + v.Second + "-" + v.Third)));
+        foreach (string value in new[] { "((max:9))((max:5)(select:2))", "((max:9)) ((max:5) (select:2))" })
+        {
+            IntervallsConfigEntry e = ConfigFileHandler.CreateIntervallsConfigEntry("i", value);
+            Assert.Equal("0-5-2 6-9-9", string.Join(" ", e.Value.Select(v => v.First + "-" + v.Second + "-" + v.Third)));
+        }
+
     }
 
     [Theory]

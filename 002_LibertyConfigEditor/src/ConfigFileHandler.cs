@@ -20,8 +20,8 @@ namespace LibertyConfigEditor
         /// </summary>
         public static Dictionary<string, string> pairs = new Dictionary<string, string>();
         /// <summary>
-        /// Returns the parsed configuration. An ArgumentException is caught and printed, so a file
-        /// with a duplicate uncommented name yields only the groups parsed before it.
+        /// Returns the parsed configuration. An ArgumentException, such as a duplicate uncommented
+        /// name, is printed and thrown on, so no part of the file is returned to be saved over it.
         /// </summary>
         public static Configuration Read(string filePath)
         {
@@ -112,13 +112,14 @@ namespace LibertyConfigEditor
             catch (ArgumentException e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
             return c;
         }
 
         /// <summary>
-        /// Convert.ToInt32 throws OverflowException for digit strings above Int32.MaxValue, and
-        /// IsInt does not limit the length.
+        /// Convert.ToInt32 throws OverflowException for digit strings above Int32.MaxValue, which
+        /// IsInt does not accept.
         /// </summary>
         public static IntConfigEntry CreateIntConfigEntry(string name, string value)
         {
@@ -258,7 +259,8 @@ namespace LibertyConfigEditor
         /// <returns>True, if the value is an IP address.</returns>
         public static bool IsIPAddress(string value, out IPAddress address)
         {
-            return IPAddress.TryParse(value, out address);
+            // Only a value that is written back unchanged, so "0.5" (read as 0.0.0.5) is no address.
+            return IPAddress.TryParse(value, out address) && address.ToString() == value;
         }
 
         /// <summary>
@@ -286,9 +288,10 @@ namespace LibertyConfigEditor
         public static bool IsInt(string value)
         {
             // Digits only, so negative numbers and empty strings are never Int and fall through to
-            // later types.
+            // later types, and so do numbers beyond the int range.
             Regex regex = new Regex(@"^[0-9]+$");
-            if (regex.Match(value).Success)
+            int intValue;
+            if (regex.Match(value).Success && int.TryParse(value, out intValue))
             {
                 return true;
             }
@@ -304,8 +307,8 @@ namespace LibertyConfigEditor
         /// <returns>True, if the value is a list.</returns>
         public static bool IsListing(string value, out char separator, out Type type)
         {
-            // regex to check if the value is a list of integers separated by commas
-            Regex regex = new Regex(@"([0-9]\s*,\s*)+[0-9]+"); 
+            // regex to check if the whole value is a list of integers separated by commas
+            Regex regex = new Regex(@"^([0-9]+\s*,\s*)+[0-9]+$"); 
             if (regex.Match(value).Success)
             {
                 separator = ',';
@@ -493,15 +496,17 @@ namespace LibertyConfigEditor
                         default:
                             break;
                     }
-                    // Once a pair has closed, endStrIndex stays non-zero, so every later character
-                    // at level 0 adds the last block again. "(a) x" returns "a" three times.
+                    // A closed pair is added once; endStrIndex is cleared so characters between
+                    // blocks do not add it again. "(a) x" returns "a".
                     if (nLevel == 0)
                     {
                         if (endStrIndex != 0)
                         {
                             string pStr = searchStr.Substring(beginStrIndex + 1, (endStrIndex - beginStrIndex) - 1);
                             pStrList.Add(pStr);
+                            endStrIndex = 0;
                         }
+
                     }
                 }
             }
